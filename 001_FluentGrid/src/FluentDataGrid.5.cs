@@ -1,0 +1,188 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using FluentGrid.Attributes;
+using FluentGrid.Interfaces;
+namespace FluentGrid {
+    public partial class FluentDataGrid : Grid {
+        private void buildColumns() {
+            var currentColumnIndex = 0;
+            foreach (var stateprop in type.GetProperties()) {
+                var propertyType = stateprop.PropertyType;
+                // Nullable value types are unwrapped so that, for example, int? is handled as a
+                // plain scalar column.
+                if (propertyType.IsGenericType && propertyType.GetGenericTypeDefinition() == typeof(Nullable<>)) propertyType = Nullable.GetUnderlyingType(propertyType);
+                bool isCollection;
+                // Strings are enumerable but are kept as single columns. Any other non-generic
+                // reference type is treated as a collection, and it gets columns only if it passes
+                // the generic IEnumerable test below.
+                if (!propertyType.IsValueType && propertyType != typeof(string)) {
+                    if (propertyType.IsGenericType && propertyType.GetGenericTypeDefinition().GetInterfaces().Any(x => x == typeof(IEnumerable)))
+                        isCollection = !stateprop.IsDefined(typeof(SuppressCollectionBehaviorAttribute), true);
+                    else isCollection = true;
+                } else {
+                    isCollection = false;
+                }
+
+                if (!isCollection) {
+                    DynamicHeader dynamicHeader;
+                    if (stateprop.IsDefined(typeof(DynamicHeaderAttribute), true)) {
+                        var attribute = (DynamicHeaderAttribute)stateprop.GetCustomAttributes(typeof(DynamicHeaderAttribute), true)[0];
+                        dynamicHeader = new DynamicHeader {
+                            HeaderGroup = attribute.HeaderGroup,
+                            Name = attribute.Name,
+                            Rotate = attribute.Rotate,
+                            Width = attribute.Width,
+                            HorizontalAlignment = attribute.HorizontalAlignment,
+                            VerticalAlignment = attribute.VerticalAlignment,
+                            IsVisible = attribute.IsVisible
+                        };
+                        // A header given by an attribute must not match any header already
+                        // registered. A property without the attribute is keyed only by its own
+                        // name.
+                        if (globalheaders.Any(x => dynamicHeader.Equals(x.Value))) throw new InvalidOperationException("Duplicate header founded");
+                    } else {
+                        dynamicHeader = new DynamicHeader { Name = stateprop.Name };
+                    }
+                    // The ordering target is recorded before the Hidden check, so a hidden
+                    // property can still drive the sort order.
+                    if (orderedby != null && orderedby.Equals(dynamicHeader)) {
+                        orderedbypropertyname = stateprop.Name;
+                        orderedbydynamic = false;
+                    }
+                    if (stateprop.IsDefined(typeof(HiddenAttribute), true)) continue;
+                    // Body and header grids receive a column definition in the same step. This
+                    // keeps their column counts, and the indices in columnstoprop and
+                    // globalheaders, aligned.
+                    columnstoprop.Add(currentColumnIndex, new ColumnToProp(stateprop.Name, false));
+                    globalheaders.Add(currentColumnIndex, dynamicHeader);
+                    _body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(dynamicHeader.Width) });
+                    _header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(dynamicHeader.Width) });
+                    currentColumnIndex++;
+                } else if (propertyType.IsGenericType && propertyType.GetGenericTypeDefinition().GetInterfaces().Any(x => x == typeof(IEnumerable))) {
+                    // Every row is scanned, so the dynamic columns are the union of element
+                    // headers across all rows. Headers first seen in later rows are appended after
+                    // the earlier ones.
+                    foreach (IEnumerable items in data.Cast<object>().Select(x => (IEnumerable)stateprop.GetValue(x, null))) {
+                        var rowHeaders = new List<DynamicHeader>();
+                        foreach (IDynamicElement subitem in items) {
+                            // Within a single row, each element header may appear only once. The
+                            // same header is expected to repeat across different rows.
+                            if (rowHeaders.Any(x => x.Equals(subitem.Header))) throw new InvalidOperationException("Duplicate header founded");
+                            var summaryHeaders = summaries.SelectMany(x => x.Value).SelectMany(x => x.Key);
+                            // Totals are computed per dynamic header. When an element feeds a
+                            // summary, it has to raise change notifications so the totals can
+                            // refresh after an edit.
+                            if (summaryHeaders.Any(x => x.Equals(subitem.Header)) && subitem.GetType().GetInterfaces().All(x => x != typeof(INotifyPropertyChanged)))
+                                throw new InvalidOperationException("При использовании возможностей добавления итогов (summary), элементы (строки) грида должны имплементировать интерфейс System.ComponentModel.INotifyPropertyChanged, для автоматического обновления итоговых значений при редактировании данных");
+                            rowHeaders.Add(subitem.Header);
+                        }
+                        foreach (var dynamicHeader in rowHeaders) {
+                            // A header already seen in an earlier row reuses its existing column,
+                            // so no column is added for it.
+                            if (!globalheaders.Values.Any(x => x.Equals(dynamicHeader))) {
+                                globalheaders.Add(currentColumnIndex, dynamicHeader);
+                                if (orderedby != null && dynamicHeader.Equals(orderedby)) {
+                                    orderedbypropertyname = stateprop.Name;
+                                    orderedbydynamic = true;
+                                }
+                                _body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(dynamicHeader.Width) });
+                                _header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(dynamicHeader.Width) });
+                                columnstoprop.Add(currentColumnIndex, new ColumnToProp(stateprop.Name, true, null));
+                                currentColumnIndex++;
+                            }
+                        }
+                    }
+                }
+            }
+            // This signals that the column layout is complete.
+            locker.Set();
+        }
+
+        /// <summary>
+        /// This walks HeaderGroup parents upward and stores each level's groups together with their
+        /// child headers. Recursion stops when no header at the current level has a group.
+        /// </summary>
+        private void subheadercreater(IEnumerable<DynamicHeader> headers, int level) {
+            if (headers.Any(x => x.HeaderGroup != null)) {
+                HashSet<DynamicHeader> uniqueGroup = new HashSet<DynamicHeader>();
+                foreach (var dynamicHeader in headers) if (dynamicHeader.HeaderGroup != null) uniqueGroup.Add(dynamicHeader.HeaderGroup);
+                var superheaders = uniqueGroup.ToDictionary(x => x, x => headers.Where(g => g.HeaderGroup != null && g.HeaderGroup.Equals(x)));
+                leveledSuperHeaders.Add(level, superheaders);
+                subheadercreater(superheaders.Keys, level + 1);
+            }
+        }
+
+        /// <summary>
+        /// For a level above zero, the call descends one level at a time until it reaches level 0.
+        /// Adjacency is enforced only at level 0, on the global column positions.
+        /// </summary>
+        private void unioner(int level, IEnumerable<DynamicHeader> headersToUnion) {
+            if (level == 0) {
+                var tobuild = new List<HeaderBuilderHelper>();
+                foreach (var dynamicHeader in headersToUnion) {
+                    var positions = globalheaders.Where(x => dynamicHeader.Equals(x.Value)).Select(x => x.Key);
+                    // The variable names are crossed, but the helper ends up with MinPos as the
+                    // smallest column index of the header and MaxPos as the largest. For positions
+                    // 3, 4 and 7, MinPos is 3 and MaxPos is 7.
+                    var maxPos = positions.Min();
+                    var minPos = positions.Max();
+                    tobuild.Add(new HeaderBuilderHelper() { MaxPos = minPos, MinPos = maxPos, HeaderRef = dynamicHeader });
+                }
+                // sorting
+                var currentheader = tobuild.OrderBy(x => x.MinPos).First();
+                bool last = false;
+                do {
+                    var nextheader = tobuild.Where(x => x.MinPos > currentheader.MinPos).OrderBy(x => x.MinPos).FirstOrDefault();
+
+                    if (nextheader == null) {
+
+                        last = true;
+                    } else {
+                        // Columns of one header are adjacent only when the next header starts
+                        // right after the current one ends. For example, if the current header
+                        // ends at 4 and the next starts at 5, nothing is moved.
+                        if (currentheader.MaxPos + 1 != nextheader.MinPos) {
+                            //не совпадают, необходимо провести сортирову, чтобы колонки были рядом
+                            var setp = currentheader.MaxPos + 1;
+                            // This is the gap between the two headers. If the current header ends
+                            // at 4 and the next starts at 8, setp is 5 and count is 3, so the
+                            // swaps run between index 5 and index 8.
+                            var count = nextheader.MinPos - currentheader.MaxPos - 1;
+                            for (int i = 0; i < globalheaders.Count(x => x.Key >= setp && x.Key <= setp + count); i++) {
+                                // Both dictionaries are keyed by column index and must be swapped
+                                // together. Otherwise a column would show one header but read
+                                // another property.
+                                var temp = globalheaders[setp];
+                                globalheaders[setp] = globalheaders[setp + count];
+                                globalheaders[setp + count] = temp;
+                                var temp2 = columnstoprop[setp];
+                                columnstoprop[setp] = columnstoprop[setp + count];
+                                columnstoprop[setp + count] = temp2;
+                            }
+                        }
+                        currentheader = nextheader;
+                    }
+
+                } while (!last);
+
+            } else {
+                // union every one
+                var headerstounion = leveledSuperHeaders[level - 1].Where(x => headersToUnion.Contains(x.Key)).Select(x => x.Key);
+                unioner(level - 1, headerstounion);
+            }
+        }
+
+        private void mergeHeaders() {
+            // One header row is added for each stored level of group headers.
+            for (var i = 0; i < leveledSuperHeaders.Count; i++) {
+                _header.RowDefinitions.Add(new RowDefinition { Height = new GridLength() });
+            }
+            locker.Set();
+        }
+    }
+}
