@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Windows;
 
 namespace FluentGrid
@@ -15,11 +16,14 @@ namespace FluentGrid
         public DynamicHeader()
         {
             IsVisible = true;
+            SubHeaders = new List<DynamicHeader>();
         }
 
         public string Name { get; set; }
 
         public DynamicHeader HeaderGroup { get; set; }
+
+        public IList<DynamicHeader> SubHeaders { get; private set; }
 
         public bool Rotate { get; set; }
 
@@ -76,6 +80,19 @@ namespace FluentGrid
             if (ReferenceEquals(null, other)) return false;
             if (ReferenceEquals(this, other)) return true;
             return Equals(other.Name, Name) && Equals(other.HeaderGroup, HeaderGroup);
+        }
+
+        /// <summary>
+        /// Headers are compared by value: callers build new, equal headers to name a column.
+        /// </summary>
+        public static bool operator ==(DynamicHeader left, DynamicHeader right)
+        {
+            return Equals(left, right);
+        }
+
+        public static bool operator !=(DynamicHeader left, DynamicHeader right)
+        {
+            return !Equals(left, right);
         }
 
         /// <summary>

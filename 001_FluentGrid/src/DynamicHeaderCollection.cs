@@ -29,6 +29,13 @@ namespace FluentGrid {
             return c;
         }
 
+        /// <summary>
+        /// The headers' sums in collection order, separated by " / ".
+        /// </summary>
+        public string DisplayCalulation(IDictionary<DynamicHeader, double> sums) {
+            return string.Join(" / ", this.Select(x => sums[x]));
+        }
+
         private static bool HaveMismatchedElement(IEnumerable<DynamicHeader> first,
             IEnumerable<DynamicHeader> second) {
             int nullCount1;

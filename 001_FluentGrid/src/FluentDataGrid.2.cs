@@ -65,7 +65,7 @@ namespace FluentGrid
 
             // Subscribes the summary rebuild to changes on an item. For a plain column it rebuilds
             // when the matching property changes. For a one-to-many column it rebuilds on any
-            // change of the IDynamicElement whose PropChain matches the header. Each call adds
+            // change of the IDynamicElement whose Header matches the header. Each call adds
             // handlers again and never removes them, so calling it twice for the same item gives
             // duplicate rebuilds.
             Action<object> rowaction = (rowtoapply) => //конфигурация дополнительной логики для динамических коллекций в элементе
@@ -77,9 +77,9 @@ namespace FluentGrid
                     {
                         foreach (var headersample in headerskeys)
                         {
-                            // Single throws unless exactly one global header maps to the summary
-                            // column's property.
-                            var header = _globalheaders.Single(x => _columnstoprop[x.Key].PropertyName == _columnstoprop[columnkey].PropertyName);
+                            // Single throws unless exactly one global header is the summary's
+                            // header.
+                            var header = _globalheaders.Single(x => x.Value == headersample);
                             if (!_columnstoprop[header.Key].IsOneToMany)
                             {
                                 var statepropname = _columnstoprop[header.Key].PropertyName;
@@ -92,9 +92,9 @@ namespace FluentGrid
                             else
                             {
                                 var dynamiccollection = _rowdatatype.GetProperty(_columnstoprop[header.Key].PropertyName).GetValue(rowtoapply, null);
-                                // If no element matches PropChain, dynamicobject is null and the
+                                // If no element matches the header, dynamicobject is null and the
                                 // cast-and-subscribe below throws.
-                                var dynamicobject = ((IEnumerable)dynamiccollection).Cast<IDynamicElement>().SingleOrDefault(x => x.PropChain == header.Value);
+                                var dynamicobject = ((IEnumerable)dynamiccollection).Cast<IDynamicElement>().SingleOrDefault(x => x.Header == header.Value);
                                 ((INotifyPropertyChanged)dynamicobject).PropertyChanged += (s, v) => BuildSummary(headersample);
                             }
                         }
@@ -184,8 +184,7 @@ namespace FluentGrid
                 {
                     // The summary row sits after the data rows, so it moves up one row for each
                     // row removed.
-                    if (_summaryRowAlreadyWrited)
-                        _summaryrowindex--;
+                    _summaryrowindex--;
 
                     // Uses reference equality. A row that is not found throws instead of
                     // desynchronising the grid.
@@ -260,22 +259,21 @@ namespace FluentGrid
 
                     rowaction.Invoke(datarecord); //устанавливаем обработчик сводки
 
-                    // Each new item adds one row definition. The summary row, if present, moves
+                    // Each new item adds one row definition. The summary rows, if present, move
                     // down by one.
                     _body.RowDefinitions.Add(new RowDefinition() { Height = new GridLength() });
-                    if (_summaryRowAlreadyWrited)
-                        _summaryrowindex++;
+                    _summaryrowindex++;
 
                     var newitem = datarecord;
 
                     if (string.IsNullOrEmpty(_hieararchyby)) //плоская структура
                     {
                         // With no sort and no hierarchy, the item goes after the last data row.
-                        // Controls on the row just above the summary index are moved down a row
-                        // first.
+                        // Controls from the row just above the summary index on (the summary rows)
+                        // are moved down a row first.
                         if (string.IsNullOrEmpty(_orderedbypropertyname)) //если не напирован фильтр, просто на счетчик
                         {
-                            foreach (var control in _body.Children.Where(x => (int)x.GetValue(Grid.RowProperty) == _summaryrowindex - 1).ToList())
+                            foreach (var control in _body.Children.Where(x => (int)x.GetValue(Grid.RowProperty) >= _summaryrowindex - 1).ToList())
                             {
                                 control.SetValue(Grid.RowProperty, (int)control.GetValue(Grid.RowProperty) + 1);
                             }
@@ -327,7 +325,7 @@ namespace FluentGrid
                             }
                             else //если последний - простое добавление в конце
                             {
-                                foreach (var control in _body.Children.Where(x => (int)x.GetValue(Grid.RowProperty) == _summaryrowindex - 1).ToList())
+                                foreach (var control in _body.Children.Where(x => (int)x.GetValue(Grid.RowProperty) >= _summaryrowindex - 1).ToList())
                                 {
                                     control.SetValue(Grid.RowProperty, (int)control.GetValue(Grid.RowProperty) + 1);
                                 }
@@ -363,7 +361,7 @@ namespace FluentGrid
                             // flat row.
                             if (hieararchyvalue == null) //если это корневая запись, то пользуемся простой логикой
                             {
-                                foreach (var control in _body.Children.Where(x => (int)x.GetValue(Grid.RowProperty) == _summaryrowindex - 1).ToList())
+                                foreach (var control in _body.Children.Where(x => (int)x.GetValue(Grid.RowProperty) >= _summaryrowindex - 1).ToList())
                                 {
                                     control.SetValue(Grid.RowProperty, (int)control.GetValue(Grid.RowProperty) + 1);
                                 }
@@ -422,8 +420,11 @@ namespace FluentGrid
 
                                 var parentrowtoitem = _rowToListItem.Single(x => _hieararchyequal(gethieararchytargetvalue.Invoke(x.Value), hieararchyvalue));
 
-                                // The new child row starts visible only when its parent is
-                                // expanded. This indexer throws if the parent has no toggle state.
+                                // A parent that is gaining its first child is recorded as
+                                // expanded. The new child row starts visible only when its parent
+                                // is expanded.
+                                if (!_togllestates.ContainsKey(parentrowtoitem.Key))
+                                    _togllestates.Add(parentrowtoitem.Key, true);
                                 _body.RowDefinitions[stateinsertat].Height = _togllestates[parentrowtoitem.Key] ? new GridLength() : new GridLength(0.0);
                                 // The parent row is redrawn as collapsible, since it now has a
                                 // child, and reselected if it was selected.
@@ -534,7 +535,7 @@ namespace FluentGrid
                                     foreach (
                                         var control in
                                             _body.Children.Where(
-                                                x => (int) x.GetValue(Grid.RowProperty) == _summaryrowindex - 1).
+                                                x => (int) x.GetValue(Grid.RowProperty) >= _summaryrowindex - 1).
                                                 ToList())
                                     {
                                         control.SetValue(Grid.RowProperty, (int) control.GetValue(Grid.RowProperty) + 1);

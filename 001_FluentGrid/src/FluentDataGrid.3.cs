@@ -17,6 +17,10 @@ using System.Windows.Controls.Primitives;
 using FluentGrid.Interfaces;
 using FluentGrid.Controls;
 
+namespace FluentGrid.Contollers
+{
+}
+
 namespace FluentGrid
 {
     public partial class FluentDataGrid : Grid
@@ -123,7 +127,7 @@ namespace FluentGrid
                                     object one2many = prop.GetValue(item, null);
 
                                     IDynamicElement targetitem =
-                                        ((IEnumerable) one2many).Cast<IDynamicElement>().SingleOrDefault(x => x.ID.Equals(headersample.ID));
+                                        ((IEnumerable) one2many).Cast<IDynamicElement>().SingleOrDefault(x => x.Header.Equals(headersample));
 
                                     if (targetitem != null)
                                     {
@@ -151,28 +155,11 @@ namespace FluentGrid
                                         OnStateChanged = (sender, e) =>
                                         {
                                             // Only changes to the bound property count. The
-                                            // handler redraws a cell at the summary's row and this
-                                            // header's column, using the sender's current value.
+                                            // handler recalculates every summary that reads this
+                                            // header, so its cells show the new totals.
                                             if (e.PropertyName.Equals(statepropname))
                                             {
-                                                // update particular state item
-                                                FluentGridSummaryItem targetState =
-                                                    this._summarydata[statevkey].Single(
-                                                        s => s.Column.Equals(header.Key));
-
-                                                AddTextBlockElement(
-                                                    this._body, headersample.IsHierarchy, headersample.Level, headersample.IsDataRow,
-                                                    new
-                                                    {
-                                                        Caption = headersample.Value
-                                                        , Value = sender.GetType().GetProperty(statepropname).GetValue(sender, null)
-                                                        , HasError = false
-                                                        , Errors = string.Empty
-                                                    }, headersample.SupportValidation, "Value", "Errors", headersample.Rotate,
-                                                    header.Key, targetState.Row,
-                                                    targetState.ColumnSpan, 1, targetState.VerticalAlignment,
-                                                    headersample.Rotate ? HorizontalAlignment.Center : HorizontalAlignment.Stretch,
-                                                    targetState.IsDataRow == false, new SolidColorBrush(Colors.LightGray));
+                                                BuildSummary(headersample);
                                             }
                                         };
                                     }
@@ -250,7 +237,7 @@ namespace FluentGrid
                         // (for example only Month in Month, Day section)
                         IList<DynamicHeaderCollection> validcalcs =
                             this._summaries[statevkey].Keys.Where(
-                                x => x.Exists(v => headerfilter.Matches(v.ID, this._columnstoprop))).ToList();
+                                x => x.Exists(v => headerfilter.Equals(v))).ToList();
 
                         // if it's true, we checking again if has state trigger and add it to state
                         // that should be calculated based on this filter
@@ -261,7 +248,7 @@ namespace FluentGrid
                             validcalcs =
                                 validcalcs.Concat(
                                     this._triggers[statevkey].Where(x => x.Key
-                                                                            .Exists(v => headerfilter.Matches(v.ID, this._columnstoprop)))
+                                                                            .Exists(v => headerfilter.Equals(v)))
                                                             .Select(x => x.Key)).ToList();
                         }
 
@@ -300,7 +287,7 @@ namespace FluentGrid
                                     object one2many = prop.GetValue(item, null);
 
                                     IDynamicElement targetitem =
-                                        ((IEnumerable) one2many).Cast<IDynamicElement>().SingleOrDefault(x => x.ID.Equals(headersample.ID));
+                                        ((IEnumerable) one2many).Cast<IDynamicElement>().SingleOrDefault(x => x.Header.Equals(headersample));
 
                                     if (targetitem != null)
                                         values.Add(targetitem.Value);
@@ -348,6 +335,35 @@ namespace FluentGrid
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Writes the cells of one summary level in its row below the data rows, each bound to its
+        /// summary item's Value and ErrorMessage; columns right of the last summarised one get one
+        /// empty cell, so the summary row spans the grid.
+        /// </summary>
+        private void AddStateTextBlockElement(int level, int lastColumn)
+        {
+            foreach (FluentGridSummaryItem state in this._summarydata[level])
+            {
+                state.Row = this._summaryrowindex + level;
+                state.TargetControl = AddTextBlockElement(this._body, false, level, false, state, true, "Value", "ErrorMessage", false,
+                    state.Column, state.Row, state.ColSpan, 1, state.VerticalAlignment, state.HorizontalAlignment, true, new SolidColorBrush(Colors.LightGray));
+            }
+
+            int rest = this._globalheaders.Count - lastColumn - 1;
+            if (rest > 0)
+                AddTextBlockElement(this._body, false, level, false, new FluentGridSummaryItem(null, lastColumn + 1, rest), false, "Value", "ErrorMessage", false,
+                    lastColumn + 1, this._summaryrowindex + level, rest, 1, VerticalAlignment.Center, HorizontalAlignment.Stretch, true, new SolidColorBrush(Colors.LightGray));
+        }
+
+        /// <summary>
+        /// Puts each summary cell of one level in the state that its validation left.
+        /// </summary>
+        private void AddEditStateTextBlockElement(int level)
+        {
+            foreach (FluentGridSummaryItem state in this._summarydata[level])
+                VisualStateManager.GoToState(state.TargetControl, string.IsNullOrEmpty(state.ErrorMessage) ? "Valid" : "Invalid", false);
         }
 
         /// <summary>
@@ -559,47 +575,36 @@ namespace FluentGrid
 
         private IEnumerable<KeyValuePair<int, object>> GetHiearachyChilds(object o, bool expandedonly)
         {
-            int parentrow = -2;
+            // The rows of o's subtree follow o in row order, each under o or under a row met
+            // before it; shown holds the rows whose ancestors below o are all expanded.
+            var subtree = new Dictionary<object, int> { { o, -2 } };
+            var shown = new List<object> { o };
 
-            // Walks the rows after o, stopping at the next row that holds o again or at the end.
-            // This relies on _rowToListItem enumerating in row order.
+            // Walks the rows after o, stopping at the first row outside its subtree. This relies
+            // on _rowToListItem enumerating in row order.
             foreach (KeyValuePair<int, object> item in this._rowToListItem
-                .SkipWhile(i => i.Value != o).Skip(1).TakeWhile(i => !o.Equals(i.Value)))
+                .SkipWhile(i => i.Value != o).Skip(1))
             {
-                // A row whose first-column value matches the first column's HeaderFilter is a
-                // parent row. The rows after it up to the next match belong to it.
-                if (this._columnstoprop[0].HeaderFilter.Matches(
-                    item.Value.GetType().GetProperty(this._columnstoprop[0].PropertyName).GetValue(item.Value, null) as string
-                    ))
-                    parentrow = item.Key;
+                KeyValuePair<object, int> parent = subtree.FirstOrDefault(
+                    p => this._hieararchyequal(GetHierarchyTarget(p.Key), GetHieararchyValue(item.Value)));
+                if (parent.Key == null)
+                    yield break;
+                int parentrow = parent.Value;
+                subtree.Add(item.Value, item.Key);
 
                 if (expandedonly)
                 {
-                    // parentrow is still -2 until a parent row is met. If the first row scanned is
-                    // not a parent, this lookup throws KeyNotFoundException unless _togllestates
-                    // holds the key -2. The non-expanded branch below guards against this with
-                    // parentrow > -2.
-                    if (this._togllestates[parentrow] &&
-                        this._rowToListItem[parentrow].Equals(
-                            item.Value.GetType()
-                            .GetProperty(AsListParams.AsListParams.HIEARACHY_PREDICTIONANDPARENT_OF_NODE)
-                            .GetValue(item.Value, null)))
+                    // o's own state is left out: a collapse hides, and an expand shows, the rows
+                    // under o whose other ancestors are expanded.
+                    if (shown.Contains(parent.Key) && (parentrow == -2 || this._togllestates[parentrow]))
                     {
+                        shown.Add(item.Value);
                         yield return item;
                     }
                 }
                 else
                 {
-                    // Yields only rows whose parent property equals the item of the current parent
-                    // row, so rows nested deeper under other parents are skipped.
-                    if (parentrow > -2 &&
-                        this._rowToListItem[parentrow].Equals(
-                            item.Value.GetType()
-                            .GetProperty(AsListParams.AsListParams.HIEARACHY_PREDICTIONANDPARENT_OF_NODE)
-                            .GetValue(item.Value, null)))
-                    {
-                        yield return item;
-                    }
+                    yield return item;
                 }
             }
         }

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Input;
 using System.Windows.Interactivity;
 using System.Windows.Media;
 using FluentGrid.Converters;
@@ -14,6 +15,9 @@ using FluentGrid.Controls;
 using FluentGrid.Interfaces;
 using Binding = System.Windows.Data.Binding;
 using Grid = System.Windows.Controls.Grid;
+
+namespace FluentGrid.Converters {
+}
 
 namespace FluentGrid {
 	public partial class FluentDataGrid : Grid {
@@ -34,6 +38,116 @@ namespace FluentGrid {
 
 		private static readonly SolidColorBrush ColorLight = new SolidColorBrush(Color.FromArgb(0, 0, 0, 0));
 		private static readonly SolidColorBrush ColorDark = new SolidColorBrush(Color.FromArgb(70, 120, 120, 100));
+
+		private readonly LayoutBuilder LayoutBuilder;
+		private Grid _body;
+		private FluentGridSource _source;
+		// Data rows by their row index in _body, enumerated in row order.
+		private readonly SortedDictionary<int, object> _rowToListItem = new SortedDictionary<int, object>();
+		private readonly Dictionary<int, bool> _togllestates = new Dictionary<int, bool>();
+		private readonly Dictionary<int, List<FluentGridSummaryItem>> _summarydata = new Dictionary<int, List<FluentGridSummaryItem>>();
+		private readonly Dictionary<int, List<DynamicHeaderCollection>> _validatedsummaries = new Dictionary<int, List<DynamicHeaderCollection>>();
+		private IDictionary<int, IDictionary<DynamicHeaderCollection, Func<IDictionary<DynamicHeader, IEnumerable>, object>>> _summaries;
+		private IDictionary<int, IDictionary<DynamicHeaderCollection, Func<object, string>>> _validators;
+		private IDictionary<DynamicHeader, Func<object, object, string>> _cellvalidators;
+		private IDictionary<int, IDictionary<DynamicHeaderCollection, DynamicHeaderCollection>> _triggers;
+		private IDictionary<int, DynamicHeader> _globalheaders;
+		private IDictionary<int, ColumnToProp> _columnstoprop;
+		private IList _data;
+		private Type _rowdatatype;
+		private int _summaryrowindex;
+		private bool _summaryRowAlreadyWrited;
+		private string _orderedbypropertyname;
+		private bool _orderedbydynamic;
+		private DynamicHeader _orderedby;
+		private string _hieararchyby;
+		private string _hieararchytarget;
+		private string _visualizehieararchyby;
+		private readonly Func<object, object, bool> _hieararchyequal = (x, y) => Equals(x, y);
+		private bool _validateafterbuild;
+		private readonly List<FluentGridValidatableItem> _formatteditems = new List<FluentGridValidatableItem>();
+		private readonly List<object> _expandedHiearchies = new List<object>();
+
+		public FluentDataGrid() {
+			LayoutBuilder = new LayoutBuilder(this);
+		}
+
+		public object SelectedItem {
+			get { return GetValue(SelectedItemProperty); }
+			set { SetValue(SelectedItemProperty , value); }
+		}
+
+		public FluentGridSource Source {
+			get { return (FluentGridSource)GetValue(SourceProperty); }
+			set { SetValue(SourceProperty , value); }
+		}
+
+		public bool IsBusy {
+			get { return (bool)GetValue(IsBusyProperty); }
+			set { SetValue(IsBusyProperty , value); }
+		}
+
+		/// <summary>
+		/// A new source replaces whatever the previous one built.
+		/// </summary>
+		private static void OnSourceChanged(DependencyObject d , DependencyPropertyChangedEventArgs e) {
+			var grid = (FluentDataGrid)d;
+			grid.Children.Clear();
+			grid.RowDefinitions.Clear();
+			if ( e.NewValue != null ) grid.Build(e.NewValue);
+		}
+
+		private static object GetPropValue(object item , string propertyName) {
+			return item.GetType().GetProperty(propertyName).GetValue(item , null);
+		}
+
+		/// <summary>
+		/// Selects the item of a data row and marks that row's cells; the other data rows are
+		/// unmarked.
+		/// </summary>
+		private void SetSelectedRow(int row) {
+			SelectedItem = _rowToListItem[ row ];
+			foreach ( Control cell in _body.Children.OfType<Control>().Where(x => _rowToListItem.ContainsKey(GetRow(x))) )
+				cell.Background = GetRow(cell) == row ? ColorDark : ColorLight;
+		}
+
+		/// <summary>
+		/// A click on a data cell selects its row.
+		/// </summary>
+		private void OnMouseButtonEventHandler(object sender , MouseButtonEventArgs e) {
+			SetSelectedRow(GetRow((FrameworkElement)sender));
+		}
+
+		/// <summary>
+		/// The caption grid keeps the body's column widths.
+		/// </summary>
+		private void OnBodySizeChanged(object sender , SizeChangedEventArgs e) {
+			Grid header = Children.OfType<Grid>().First(x => x != _body);
+			for ( int i = 0 ; i < _body.ColumnDefinitions.Count ; i++ )
+				header.ColumnDefinitions[ i ].Width = _body.ColumnDefinitions[ i ].Width;
+		}
+
+		/// <summary>
+		/// Shows each row whose ancestors are all in _expandedHiearchies and hides the others.
+		/// </summary>
+		private void FillRows() {
+			foreach ( KeyValuePair<int , object> row in _rowToListItem ) {
+				object parent = row.Value;
+				bool shown = true;
+				while ( shown && ( parent = _rowToListItem.Values.FirstOrDefault(p => _hieararchyequal(GetHierarchyTarget(p) , GetHieararchyValue(parent))) ) != null )
+					shown = _expandedHiearchies.Contains(parent);
+				_body.RowDefinitions[ row.Key ].Height = shown ? new GridLength() : new GridLength(0);
+			}
+		}
+
+		/// <summary>
+		/// Sums each header's column over the data rows; a group value that is not a header keeps
+		/// only the rows whose ordering value equals it.
+		/// </summary>
+		private IDictionary<DynamicHeader , double> calculateSums(object group , DynamicHeaderCollection headers) {
+			IEnumerable<object> rows = _data.Cast<object>().Where(x => group == null || group is DynamicHeader || Equals(_getOrderedByPropertyValue(x) , group));
+			return headers.ToDictionary(h => h , h => rows.Sum(x => Convert.ToDouble(GetPropValue(x , _columnstoprop[ _globalheaders.Single(g => g.Value == h).Key ].PropertyName))));
+		}
 
 		private Control AddFormattedTextBlockElement(Grid target,
 													 bool ishieararchypart,

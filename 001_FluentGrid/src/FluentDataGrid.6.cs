@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
+using System.Windows.Media;
 using System.ComponentModel;
 using System.Reflection;
 using System.Threading;
@@ -18,7 +19,7 @@ namespace FluentGrid
 {
     public partial class FluentDataGrid : System.Windows.Controls.Grid
     {
-        public void WriteData(FluentGridSource source, IDictionary<int, ColumnToProp> columnstoprop, IDictionary<int, DynamicHeader> globalheaders,
+        private void WriteData(FluentGridSource source, IDictionary<int, ColumnToProp> columnstoprop, IDictionary<int, DynamicHeader> globalheaders,
             System.Type rowdatatype, System.Collections.IList data, int row, WriteMode mode, bool isleveled = false, bool hashieararchysubitems = false, int hieararchylevel = 0, string visualizehiearachyby = null)
         {
             // Only Insert and Update are handled; any other mode throws.
@@ -27,7 +28,7 @@ namespace FluentGrid
                 throw new NotSupportedException("Неподдерживаемый режим записи");
             }
 
-            bool ishieararchypart = !string.IsNullOrEmpty(source.DataHieararchyBy) && !string.IsNullOrEmpty(source.DataHieararchyTarget);
+            bool ishieararchypart = !string.IsNullOrEmpty(source.HierarchyBy) && !string.IsNullOrEmpty(source.HierarchyTarget);
             // A tree needs a column to hold the toggle button, so the visualization property is
             // required whenever hierarchy properties are set.
             if (ishieararchypart && string.IsNullOrEmpty(visualizehiearachyby))
@@ -45,12 +46,13 @@ namespace FluentGrid
 
             var locker = new AutoResetEvent(false);
 
-            // Row definitions must be added on the UI thread.
+            // Row definitions must be added on the UI thread. Only Insert adds rows; Update rewrites
+            // rows that already exist.
             ExecuteOnUI(new Action(() =>
                 {                    
                     //rowdefines
                     GridLength autosize = new GridLength();
-                    for (int i = 0; i < data.Count; i++)
+                    for (int i = 0; mode == WriteMode.Insert && i < data.Count; i++)
                     {
                         _body.RowDefinitions.Add(new RowDefinition() { Height = autosize });
                     }
@@ -65,57 +67,65 @@ namespace FluentGrid
             //параллельный вызов перелопачивает порядок полей. так что нужен атомарный последовательный проход
             for (int rowId = 0; rowId < data.Count; rowId++)
             {
-                System.Collections.IList enumerateddata;
+                System.Collections.IList enumerateddata = new[] { data[rowId] };
                 int? pos = null;
-                if (mode == WriteMode.Insert)
-                {
-                    enumerateddata = data;
-                }
-                else
-                {
-                    IDictionary<int, IList<object>> itemstoadd;
-                    // In Update mode, a row with no entry in IntenttedRows is skipped entirely.
-                    if (!IntenttedRows.TryGetValue(rowId, out itemstoadd))
-                        continue;
-
-                    // In Update mode columns are shifted by the number of entries for this row;
-                    // for example, with 2 entries, header key 3 goes to column 5.
-                    pos = itemstoadd.Count;
-
-                    enumerateddata = itemstoadd.SelectMany(x => x.Value).ToList();
-                }
 
                 foreach (var item in enumerateddata)
                 {
+                    // Insert maps a new row to its item; Update replaces the item behind the row.
+                    if (mode == WriteMode.Insert)
+                        _rowToListItem.Add(row, item);
+                    else
+                        _rowToListItem[row] = item;
+
                     foreach (var key in globalheaders.Keys.Where(x => globalheaders.Keys.Contains(x)))
                     {
                         // These per-iteration copies keep each closure bound to its own key,
                         // column, row and item, not to the loop variables.
                         int statekey = key,
                             statecol = pos == null ? key : key + pos.Value,
-                            staterow = rowId;
+                            staterow = row;
                         var stateitem = item;
 
                         DynamicHeader stateheader = globalheaders[statekey];
                         Grid target = _body;
 
-                        // A column with a registered validator shows its value through a
-                        // FluentGridValidatableItem holding the value and the error message; other
-                        // columns bind straight to the record property.
+                        // A one-to-many column shows the Value of the row's element whose Header is
+                        // the column's header; a row with no such element gets no cell there.
+                        object model = stateitem;
+                        string statepropname = columnstoprop[statekey].PropertyName;
+                        if (columnstoprop[statekey].IsOneToMany)
+                        {
+                            model = ((IEnumerable)GetPropValue(stateitem, statepropname)).Cast<Interfaces.IDynamicElement>().FirstOrDefault(x => stateheader.Equals(x.Header));
+                            if (model == null) continue;
+                            statepropname = "Value";
+                        }
+
+                        // A formatter's result is drawn by its FormattedCell rules; a plain result
+                        // gets the default FormattedCell look.
+                        bool hasformatter = source.Formatters.ContainsKey(stateheader);
+                        Func<object, FormattedCell> format = v =>
+                        {
+                            object formatted = source.Formatters[stateheader](stateitem, v);
+                            return formatted as FormattedCell ?? new FormattedCell(formatted);
+                        };
+
+                        // A column with a registered validator or formatter shows its value through a
+                        // FluentGridValidatableItem holding the shown value and the error message;
+                        // other columns bind straight to the record property.
                         var hasvalidator = _cellvalidators.ContainsKey(stateheader);
 
                         Action columnchange;
-                        if (hasvalidator)
+                        if (hasvalidator || hasformatter)
                         {
                             columnchange = () =>
                             {
-                                object value = _rowdatatype.GetProperty(
-                                    columnstoprop[statekey].PropertyName)
-                                        .GetValue(stateitem, null);
+                                object value = GetPropValue(model, statepropname);
 
-                                string error = _cellvalidators[stateheader](stateitem, value);
+                                string error = hasvalidator ? _cellvalidators[stateheader](stateitem, value) : null;
+                                FormattedCell rules = hasformatter ? format(value) : null;
 
-                                FluentGridValidatableItem output = new FluentGridValidatableItem(value, error);
+                                FluentGridValidatableItem output = new FluentGridValidatableItem(rules != null ? rules.Value : value, error);
 
                                 Control control;
                                 // The toggle button is placed only in the column named by
@@ -127,9 +137,15 @@ namespace FluentGrid
                                         false, _togllestates[staterow], statecol, staterow, 1, 1,
                                         stateheader.VerticalAlignment, stateheader.HorizontalAlignment, false, ColorLight);
                                 }
+                                else if (rules != null)
+                                {
+                                    control = AddFormattedTextBlockElement(target, ishieararchypart, hieararchylevel, true, output, hasvalidator, "Value", "ErrorMessage",
+                                        stateheader.Rotate, statecol, staterow, 1, 1,
+                                        stateheader.VerticalAlignment, stateheader.HorizontalAlignment, rules);
+                                }
                                 else
                                 {
-                                    control = AddTextBlockElement(target, false, hieararchylevel, true, stateitem, true, "Value", "ErrorMessage",
+                                    control = AddTextBlockElement(target, false, hieararchylevel, true, output, true, "Value", "ErrorMessage",
                                         false, statecol, staterow, 1, 1,
                                         stateheader.VerticalAlignment, stateheader.HorizontalAlignment, false, ColorLight);
                                 }
@@ -138,26 +154,26 @@ namespace FluentGrid
                                 if (!string.IsNullOrEmpty(error))
                                     VisualStateManager.GoToState(control, "Invalid", true);
 
-                                string statepropname = columnstoprop[statekey].PropertyName;
-
-                                // On a change to this column's property, the value is read again
-                                // and revalidated, and the cell's visual state is updated in place
-                                // instead of rebuilding the cell.
+                                // On a change to this column's property, the value is read again,
+                                // formatted and revalidated, and the cell's text, colour and visual
+                                // state are updated in place instead of rebuilding the cell.
                                 PropertyChangedEventHandler handler = (propertychangesender, e) =>
                                 {
                                     if (e.PropertyName == statepropname)
                                     {
-                                        object newvalue = _rowdatatype.GetProperty(statepropname).GetValue(stateitem, null);
-                                        string newerror = _cellvalidators[stateheader](stateitem, newvalue);
+                                        object newvalue = GetPropValue(model, statepropname);
+                                        string newerror = hasvalidator ? _cellvalidators[stateheader](stateitem, newvalue) : null;
+                                        FormattedCell newrules = hasformatter ? format(newvalue) : null;
 
-                                        output.Value = newvalue;
+                                        output.Value = newrules != null ? newrules.Value : newvalue;
                                         output.ErrorMessage = newerror;
+                                        if (newrules != null) control.Foreground = new SolidColorBrush(newrules.Foreground);
 
                                         VisualStateManager.GoToState(control, string.IsNullOrEmpty(newerror) ? "Valid" : "Invalid", true);
                                     }
                                 };
 
-                                (stateitem as INotifyPropertyChanged).PropertyChanged += handler;
+                                (model as INotifyPropertyChanged).PropertyChanged += handler;
                             };
                         }
                         else
@@ -166,14 +182,14 @@ namespace FluentGrid
                             {
                                 if (ishieararchypart && hashieararchysubitems && columnstoprop[statekey].PropertyName == visualizehiearachyby)
                                 {
-                                    AddHieararchyBlockElement(target, hieararchylevel, stateitem,
-                                        false, columnstoprop[statekey].PropertyName, string.Empty,
+                                    AddHieararchyBlockElement(target, hieararchylevel, model,
+                                        false, statepropname, string.Empty,
                                         false, _togllestates[staterow], statecol, staterow, 1, 1,
                                         stateheader.VerticalAlignment, stateheader.HorizontalAlignment, false, ColorLight);
                                 }
                                 else
                                 {
-                                    AddTextBlockElement(target, ishieararchypart, hieararchylevel, true, stateitem, false, columnstoprop[statekey].PropertyName, string.Empty,
+                                    AddTextBlockElement(target, ishieararchypart, hieararchylevel, true, model, false, statepropname, string.Empty,
                                         false, statecol, staterow, 1, 1,
                                         stateheader.VerticalAlignment, stateheader.HorizontalAlignment, false, ColorLight);
                                 }
@@ -191,9 +207,13 @@ namespace FluentGrid
         private void WriteHieararchyData(FluentGridSource source, IDictionary<int, ColumnToProp> columnstoprop, IDictionary<int, DynamicHeader> globalheaders,
             System.Type rowdatatype, System.Collections.IList data, int row)
         {
-            string hieararchyby = (string)source.GetValue(FluentGrid.DataProperty.DataHieararchyByProperty);
-            string hieararchytarget = (string)source.GetValue(FluentGrid.DataProperty.DataHieararchyTargetProperty);
-            string visualizehieararchyby = (string)source.GetValue(FluentGrid.DataProperty.VisualizeHieararchyByProperty);
+            string hieararchyby = source.HierarchyBy;
+            string hieararchytarget = source.HierarchyTarget;
+            string visualizehieararchyby = source.VisualizeHieararchyBy;
+
+            // Writing starts from items whose parent link is null, so a non-empty list with no
+            // such item cannot be laid out.
+            if (data.Count > 0 && !data.AsQueryable().Where(hieararchyby + " == null").Any()) throw new InvalidOperationException("Невозможно выполнить построение иерархических данных, не найден корневый элемент");
 
             Action<object, int> writelevel = null;
             writelevel = new Action<object, int>((filter, level) =>

@@ -17,6 +17,7 @@ namespace FluentGrid
             RowType = rowType;
             ValidateAfterBuild = false;
             HeaderHeight = 150;
+            CompileHeaders = true;
             Summaries = new Dictionary<int, IDictionary<DynamicHeaderCollection, Func<IDictionary<DynamicHeader, IEnumerable>, object>>>();
             Formatters = new Dictionary<DynamicHeader, Func<object, object, object>>();
             Validators = new Dictionary<int, IDictionary<DynamicHeaderCollection, Func<object, string>>>();
@@ -39,6 +40,10 @@ namespace FluentGrid
         public Type RowType { get; private set; }
         public int HeaderHeight { get; set; }
         public bool ValidateAfterBuild { get; set; }
+        /// <summary>
+        /// Whether group captions are written above the column captions.
+        /// </summary>
+        public bool CompileHeaders { get; set; }
 
         private bool _isValid;
         /// <summary>

@@ -48,6 +48,11 @@ namespace FluentGrid {
 
         public int ColSpan { get; private set; }
 
+        /// <summary>
+        /// The grid row of the summary cell.
+        /// </summary>
+        public int Row { get; set; }
+
         public HorizontalAlignment HorizontalAlignment { get; private set; }
 
         public VerticalAlignment VerticalAlignment { get; private set; }

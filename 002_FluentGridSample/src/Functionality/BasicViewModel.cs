@@ -13,7 +13,7 @@ namespace FluentGrid.Sample.Functionality
         {
             // Options are set before CreateFrom so the populated source takes them from this
             // template.
-            SimpleSampleSource = new FluentGridSource(typeof(SimpleRow)).SetOptions(confirmCommandsTillPreCommit: false, pageSize: 50);
+            SimpleSampleSource = new FluentGridSource(typeof(SimpleRow)).SetOptions(false, 50);
             // Reassigning raises change notification again, so the view binds to the source that
             // holds the rows.
             SimpleSampleSource = FluentGridSource.CreateFrom(SimpleSampleSource, Repository.GetSimpleRows());

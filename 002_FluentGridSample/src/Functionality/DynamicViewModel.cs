@@ -17,7 +17,7 @@ namespace FluentGrid.Sample.Functionality
             DynamicSampleSource = new FluentGridSource(typeof(DynamicRow));
             // Options must be set before CreateFrom below, which builds the filled source from
             // this configured one.
-            DynamicSampleSource.SetOptions(pageable: false, pageSize: 50);
+            DynamicSampleSource.SetOptions(false, 50);
             DynamicSampleSource = FluentGridSource.CreateFrom(
                 DynamicSampleSource,
                 Repository.GetDynamicRows()

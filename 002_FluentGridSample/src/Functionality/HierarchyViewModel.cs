@@ -27,7 +27,7 @@ namespace FluentGrid.Sample.Functionality
             // the repository rows, so every option must be set before that call.
             HierarchySampleSource = new FluentGridSource(typeof(HierarchyRow));
             HierarchySampleSource
-                .SetOptions(pageable: false, pageSize: 50)
+                .SetOptions(false, 50)
                 .SetHieararchy(PropertyOf<HierarchyRow, int?>(x => x.ParentId), PropertyOf<HierarchyRow, int>(x => x.Id), PropertyOf<HierarchyRow, string>(x => x.Name))
                     .AddFormatter(new DynamicHeader() { Name = "Min", HeaderGroup = new OverallSalaryHeaderGroup() },
                                     (row, value) => ((double) value).ToString("c", new CultureInfo("en-us")))

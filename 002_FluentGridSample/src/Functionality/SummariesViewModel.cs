@@ -19,7 +19,7 @@ namespace FluentGrid.Sample.Functionality
             SummariesSampleSource = new FluentGridSource(typeof(SimpleRow));
             // Formatters and summaries are configured on this template source before CreateFrom
             // loads rows; later options are set on the source returned by each call.
-            SummariesSampleSource.SetOptions(confirmCommandsTillPreCommit: false, pageSize: 50)
+            SummariesSampleSource.SetOptions(false, 50)
                 .AddFormatter(new DynamicHeader() { Name = "Min", HeaderGroup = new OverallSalaryHeaderGroup() },
                               (row, value) => ((double)value).ToString("c", new System.Globalization.CultureInfo("en-us")))
                 .AddFormatter(new DynamicHeader() { Name = "Max", HeaderGroup = new OverallSalaryHeaderGroup() },

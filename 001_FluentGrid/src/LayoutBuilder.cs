@@ -3,12 +3,122 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using FluentGrid.Attributes;
+using FluentGrid.Controls;
 using FluentGrid.Interfaces;
 namespace FluentGrid {
-    public partial class FluentDataGrid : Grid {
+    /// <summary>
+    /// Lays out a FluentDataGrid for one source: the columns taken from the row type, the caption
+    /// grid (group captions above the column captions) in the grid's first row and the body grid,
+    /// whose column definitions stay aligned with the captions', in its second.
+    /// </summary>
+    internal class LayoutBuilder {
+        private readonly Grid _grid;
+        private readonly AutoResetEvent locker = new AutoResetEvent(false);
+        private Type type;
+        private IList data;
+        private IDictionary<int, IDictionary<DynamicHeaderCollection, Func<IDictionary<DynamicHeader, IEnumerable>, object>>> summaries;
+        private DynamicHeader orderedby;
+        private string orderedbypropertyname;
+        private bool orderedbydynamic;
+        private Dictionary<int, ColumnToProp> columnstoprop;
+        private Dictionary<int, DynamicHeader> globalheaders;
+        private Dictionary<int, IDictionary<DynamicHeader, IEnumerable<DynamicHeader>>> leveledSuperHeaders;
+        private Grid _body;
+        private Grid _header;
+
+        public LayoutBuilder(Grid grid) {
+            _grid = grid;
+        }
+
+        public void Build(FluentGridSource source, out Grid body) {
+            type = source.RowType;
+            data = source.Items;
+            summaries = source.Summaries;
+            orderedby = source.OrderedBy;
+            orderedbypropertyname = null;
+            orderedbydynamic = false;
+            columnstoprop = new Dictionary<int, ColumnToProp>();
+            globalheaders = new Dictionary<int, DynamicHeader>();
+            leveledSuperHeaders = new Dictionary<int, IDictionary<DynamicHeader, IEnumerable<DynamicHeader>>>();
+            _body = new Grid();
+            _header = new Grid();
+
+            buildColumns();
+            locker.WaitOne();
+            subheadercreater(globalheaders.Values, 0);
+            if (leveledSuperHeaders.Any()) unioner(0, leveledSuperHeaders[0].Keys);
+            mergeHeaders();
+            locker.WaitOne();
+
+            _grid.RowDefinitions.Add(new RowDefinition());
+            _grid.RowDefinitions.Add(new RowDefinition());
+            _grid.Children.Add(_header);
+            _body.SetValue(Grid.RowProperty, 1);
+            body = _body;
+        }
+
+        /// <summary>
+        /// The property that the ordering header names, or null when no column has that header.
+        /// </summary>
+        public string GetColumnName(DynamicHeader header) {
+            return header.Equals(orderedby) ? orderedbypropertyname : null;
+        }
+
+        /// <summary>
+        /// Hands the group levels to the caller and, when compileHeaders is set, writes each group's
+        /// caption over the columns it groups: the highest level on top, level 0 right above the
+        /// column captions.
+        /// </summary>
+        public void BuildSuperHeaders(IDictionary<int, IDictionary<DynamicHeader, IEnumerable<DynamicHeader>>> levels, Grid body, bool compileHeaders, IList items) {
+            foreach (var level in leveledSuperHeaders) {
+                levels[level.Key] = level.Value;
+                if (!compileHeaders) continue;
+                foreach (var group in level.Value.Keys) {
+                    var columns = globalheaders.Where(x => group.Equals(groupOf(x.Value, level.Key))).Select(x => x.Key).ToList();
+                    addCaption(group, leveledSuperHeaders.Count - 1 - level.Key, columns.Min(), columns.Max() - columns.Min() + 1);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Copies the columns into the caller's maps from startColumn on and writes the column
+        /// captions, HeaderHeight high, below the group captions.
+        /// </summary>
+        public void BuildAddHeaders(FluentGridSource source, IDictionary<int, ColumnToProp> columns, IDictionary<int, DynamicHeader> headers, Type rowType, IList items,
+                                    int startColumn, bool addColumns, bool addCaptions, Type summaryRowType, Grid body) {
+            if (addColumns) {
+                foreach (var column in columnstoprop) columns.Add(startColumn + column.Key, column.Value);
+                foreach (var header in globalheaders) headers.Add(startColumn + header.Key, header.Value);
+            }
+            if (!addCaptions) return;
+            _header.RowDefinitions.Add(new RowDefinition { Height = new GridLength(source.HeaderHeight) });
+            foreach (var header in globalheaders) addCaption(header.Value, leveledSuperHeaders.Count, header.Key, 1);
+        }
+
+        private static DynamicHeader groupOf(DynamicHeader header, int level) {
+            var group = header.HeaderGroup;
+            for (var i = 0; i < level && group != null; i++) group = group.HeaderGroup;
+            return group;
+        }
+
+        private void addCaption(DynamicHeader header, int row, int column, int columnSpan) {
+            Control caption;
+            if (header.Rotate) caption = new RotateBorderedTextBlock { Text = header.Name };
+            else caption = new BorderedTextBlock { Text = header.Name };
+            caption.FontWeight = FontWeights.Bold;
+            caption.BorderBrush = new SolidColorBrush(Colors.Gray);
+            caption.HorizontalContentAlignment = HorizontalAlignment.Center;
+            caption.SetValue(Grid.RowProperty, row);
+            caption.SetValue(Grid.ColumnProperty, column);
+            caption.SetValue(Grid.ColumnSpanProperty, columnSpan);
+            _header.Children.Add(caption);
+        }
+
         private void buildColumns() {
             var currentColumnIndex = 0;
             foreach (var stateprop in type.GetProperties()) {
@@ -125,7 +235,7 @@ namespace FluentGrid {
             if (level == 0) {
                 var tobuild = new List<HeaderBuilderHelper>();
                 foreach (var dynamicHeader in headersToUnion) {
-                    var positions = globalheaders.Where(x => dynamicHeader.Equals(x.Value)).Select(x => x.Key);
+                    var positions = globalheaders.Where(x => dynamicHeader.Equals(x.Value.HeaderGroup)).Select(x => x.Key);
                     // The variable names are crossed, but the helper ends up with MinPos as the
                     // smallest column index of the header and MaxPos as the largest. For positions
                     // 3, 4 and 7, MinPos is 3 and MaxPos is 7.

@@ -1,0 +1,11 @@
+namespace FluentGrid
+{
+    /// <summary>
+    /// Insert writes new rows; Update rewrites rows that already exist.
+    /// </summary>
+    public enum WriteMode
+    {
+        Insert,
+        Update
+    }
+}
