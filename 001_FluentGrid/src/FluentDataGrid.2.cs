@@ -259,7 +259,7 @@ namespace FluentGrid
 
                     rowaction.Invoke(datarecord); //устанавливаем обработчик сводки
 
-                    // Each new item adds one row definition. The summary rows, if present, move
+                    // Each new item adds one row definition. The summary row, if present, moves
                     // down by one.
                     _body.RowDefinitions.Add(new RowDefinition() { Height = new GridLength() });
                     _summaryrowindex++;
@@ -421,10 +421,11 @@ namespace FluentGrid
                                 var parentrowtoitem = _rowToListItem.Single(x => _hieararchyequal(gethieararchytargetvalue.Invoke(x.Value), hieararchyvalue));
 
                                 // A parent that is gaining its first child is recorded as
-                                // expanded. The new child row starts visible only when its parent
-                                // is expanded.
+                                // expanded if it has no state yet.
                                 if (!_togllestates.ContainsKey(parentrowtoitem.Key))
                                     _togllestates.Add(parentrowtoitem.Key, true);
+                                // The new child row starts visible only when its parent is
+                                // expanded.
                                 _body.RowDefinitions[stateinsertat].Height = _togllestates[parentrowtoitem.Key] ? new GridLength() : new GridLength(0.0);
                                 // The parent row is redrawn as collapsible, since it now has a
                                 // child, and reselected if it was selected.

@@ -159,6 +159,7 @@ namespace FluentGrid
                                             // header, so its cells show the new totals.
                                             if (e.PropertyName.Equals(statepropname))
                                             {
+                                                // update particular state item
                                                 BuildSummary(headersample);
                                             }
                                         };
@@ -575,21 +576,23 @@ namespace FluentGrid
 
         private IEnumerable<KeyValuePair<int, object>> GetHiearachyChilds(object o, bool expandedonly)
         {
+            int parentrow = -2;
+
             // The rows of o's subtree follow o in row order, each under o or under a row met
             // before it; shown holds the rows whose ancestors below o are all expanded.
-            var subtree = new Dictionary<object, int> { { o, -2 } };
+            var subtree = new Dictionary<object, int> { { o, parentrow } };
             var shown = new List<object> { o };
 
-            // Walks the rows after o, stopping at the first row outside its subtree. This relies
-            // on _rowToListItem enumerating in row order.
+            // Walks the rows after o, stopping at the first row outside its subtree.
+            // This relies on _rowToListItem enumerating in row order.
             foreach (KeyValuePair<int, object> item in this._rowToListItem
-                .SkipWhile(i => i.Value != o).Skip(1))
+                .SkipWhile(i => i.Value != o).Skip(1).TakeWhile(i => !o.Equals(i.Value)))
             {
                 KeyValuePair<object, int> parent = subtree.FirstOrDefault(
                     p => this._hieararchyequal(GetHierarchyTarget(p.Key), GetHieararchyValue(item.Value)));
                 if (parent.Key == null)
                     yield break;
-                int parentrow = parent.Value;
+                parentrow = parent.Value;
                 subtree.Add(item.Value, item.Key);
 
                 if (expandedonly)

@@ -46,16 +46,17 @@ namespace FluentGrid
 
             var locker = new AutoResetEvent(false);
 
-            // Row definitions must be added on the UI thread. Only Insert adds rows; Update rewrites
-            // rows that already exist.
+            // Row definitions must be added on the UI thread.
+            // Only Insert adds rows; Update rewrites rows that already exist.
             ExecuteOnUI(new Action(() =>
                 {                    
                     //rowdefines
                     GridLength autosize = new GridLength();
-                    for (int i = 0; mode == WriteMode.Insert && i < data.Count; i++)
-                    {
-                        _body.RowDefinitions.Add(new RowDefinition() { Height = autosize });
-                    }
+                    if (mode == WriteMode.Insert)
+                        for (int i = 0; i < data.Count; i++)
+                        {
+                            _body.RowDefinitions.Add(new RowDefinition() { Height = autosize });
+                        }
 
                     locker.Set();
                 }));
@@ -67,8 +68,9 @@ namespace FluentGrid
             //параллельный вызов перелопачивает порядок полей. так что нужен атомарный последовательный проход
             for (int rowId = 0; rowId < data.Count; rowId++)
             {
-                System.Collections.IList enumerateddata = new[] { data[rowId] };
+                System.Collections.IList enumerateddata;
                 int? pos = null;
+                enumerateddata = new[] { data[rowId] };
 
                 foreach (var item in enumerateddata)
                 {
@@ -97,7 +99,8 @@ namespace FluentGrid
                         if (columnstoprop[statekey].IsOneToMany)
                         {
                             model = ((IEnumerable)GetPropValue(stateitem, statepropname)).Cast<Interfaces.IDynamicElement>().FirstOrDefault(x => stateheader.Equals(x.Header));
-                            if (model == null) continue;
+                            if (model == null)
+                                continue;
                             statepropname = "Value";
                         }
 
@@ -110,9 +113,10 @@ namespace FluentGrid
                             return formatted as FormattedCell ?? new FormattedCell(formatted);
                         };
 
-                        // A column with a registered validator or formatter shows its value through a
-                        // FluentGridValidatableItem holding the shown value and the error message;
-                        // other columns bind straight to the record property.
+                        // A column with a registered validator shows its value through a
+                        // FluentGridValidatableItem holding the value and the error message; other
+                        // columns bind straight to the record property.
+                        // A formatted column does the same with the formatted value.
                         var hasvalidator = _cellvalidators.ContainsKey(stateheader);
 
                         Action columnchange;
@@ -154,9 +158,10 @@ namespace FluentGrid
                                 if (!string.IsNullOrEmpty(error))
                                     VisualStateManager.GoToState(control, "Invalid", true);
 
-                                // On a change to this column's property, the value is read again,
-                                // formatted and revalidated, and the cell's text, colour and visual
-                                // state are updated in place instead of rebuilding the cell.
+                                // On a change to this column's property, the value is read again
+                                // and revalidated, and the cell's visual state is updated in place
+                                // instead of rebuilding the cell.
+                                // A formatted cell also takes its new text and colour.
                                 PropertyChangedEventHandler handler = (propertychangesender, e) =>
                                 {
                                     if (e.PropertyName == statepropname)
@@ -182,8 +187,8 @@ namespace FluentGrid
                             {
                                 if (ishieararchypart && hashieararchysubitems && columnstoprop[statekey].PropertyName == visualizehiearachyby)
                                 {
-                                    AddHieararchyBlockElement(target, hieararchylevel, model,
-                                        false, statepropname, string.Empty,
+                                    AddHieararchyBlockElement(target, hieararchylevel, stateitem,
+                                        false, columnstoprop[statekey].PropertyName, string.Empty,
                                         false, _togllestates[staterow], statecol, staterow, 1, 1,
                                         stateheader.VerticalAlignment, stateheader.HorizontalAlignment, false, ColorLight);
                                 }
