@@ -293,6 +293,7 @@ namespace FluentGrid
             _summaryrowindex = data.Count;
             _orderedbypropertyname = orderedbypropertyname;
             _orderedbydynamic = orderedbydynamic;
+            _orderedby = orderedby;
             _hieararchyby = ((FluentGridSource) source).HierarchyBy;
             _hieararchytarget = ((FluentGridSource)source).HierarchyTarget;
             _visualizehieararchyby = ((FluentGridSource) source).VisualizeHieararchyBy;

@@ -63,10 +63,11 @@ namespace FluentGrid {
         }
 
         /// <summary>
-        /// The property that the ordering header names, or null when no column has that header.
+        /// The property that the ordering header names, or null when no column has that header or
+        /// it names a one-to-many column, whose rows cannot be sorted.
         /// </summary>
         public string GetColumnName(DynamicHeader header) {
-            return header.Equals(orderedby) ? orderedbypropertyname : null;
+            return header.Equals(orderedby) && !orderedbydynamic ? orderedbypropertyname : null;
         }
 
         /// <summary>

@@ -82,7 +82,9 @@ namespace System.Windows
         public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Stretch;
         public DependencyObject Parent => VisualParent;
 
+#pragma warning disable CS0067 // there is no layout, so no size ever changes
         public event SizeChangedEventHandler SizeChanged;
+#pragma warning restore CS0067
 
         public BindingExpression SetBinding(DependencyProperty dp, Binding binding) => SetBindingCore(dp, binding);
 
