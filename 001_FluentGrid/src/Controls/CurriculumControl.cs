@@ -100,6 +100,10 @@ namespace FluentGrid.Controls
 		            // The type matches but the name does not, so continue the search below this
 		            // element.
 		            foundChild = FindChild<T>(childrenObject, childName);
+		            if (foundChild != null)
+		            {
+		                break;
+		            }
 		        }
 		        else
 		        {
