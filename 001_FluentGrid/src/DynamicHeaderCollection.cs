@@ -30,6 +30,19 @@ namespace FluentGrid {
         }
 
         /// <summary>
+        /// Collections are compared by value, as Equals compares them.
+        /// </summary>
+        public static bool operator ==(DynamicHeaderCollection left, DynamicHeaderCollection right)
+        {
+            return Equals(left, right);
+        }
+
+        public static bool operator !=(DynamicHeaderCollection left, DynamicHeaderCollection right)
+        {
+            return !Equals(left, right);
+        }
+
+        /// <summary>
         /// The headers' sums in collection order, separated by " / ".
         /// </summary>
         public string DisplayCalulation(IDictionary<DynamicHeader, double> sums) {

@@ -231,7 +231,7 @@ namespace FluentGrid
                     IList<DynamicHeaderCollection> summaries;
 
                     // With a header filter, only summaries that touch a matching header are
-                    // recalculated, together with any trigger keys that match.
+                    // recalculated, together with any summary whose triggers match.
                     if (headerfilter != null)
                     {
                         //Check if current statevkey has any header collections that matches header that passed 
@@ -248,7 +248,7 @@ namespace FluentGrid
                             // that summary is then recalculated twice.
                             validcalcs =
                                 validcalcs.Concat(
-                                    this._triggers[statevkey].Where(x => x.Key
+                                    this._triggers[statevkey].Where(x => x.Value
                                                                             .Exists(v => headerfilter.Equals(v)))
                                                             .Select(x => x.Key)).ToList();
                         }

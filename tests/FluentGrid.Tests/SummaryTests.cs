@@ -52,13 +52,17 @@ namespace FluentGrid.Tests
             Assert.Equal("Valid", VisualStateManager.GetCurrentState(min));
         }
 
+        private static DynamicHeaderCollection Max()
+        {
+            return new DynamicHeaderCollection { new DynamicHeader { Name = "Max", HeaderGroup = new OverallSalaryHeaderGroup() } };
+        }
+
         private static FluentGridSource MaxTotalChecked(bool validateAfterBuild)
         {
-            var max = new DynamicHeaderCollection { new DynamicHeader { Name = "Max", HeaderGroup = new OverallSalaryHeaderGroup() } };
             return new FluentGridSource(typeof(SimpleRow), Repository.GetSimpleRows())
                 .SetOptions(validateAfterBuild, 50)
-                .AddSummary(max, x => x.Values.Single().Cast<double>().Sum())
-                .AddValidator(max, total => (double)total > 1000000 ? "Too much" : null);
+                .AddSummary(Max(), x => x.Values.Single().Cast<double>().Sum())
+                .AddValidator(Max(), total => (double)total > 1000000 ? "Too much" : null);
         }
 
         [Fact]
@@ -79,6 +83,37 @@ namespace FluentGrid.Tests
             var total = GridText.Cell(GridText.Body(GridText.Show(MaxTotalChecked(true))), 9, 2);
 
             Assert.Equal("Invalid", VisualStateManager.GetCurrentState(total));
+        }
+
+        [Fact]
+        public void SummaryValidatorsRunAgainAfterEdits()
+        {
+            var source = MaxTotalChecked(true);
+            var total = GridText.Cell(GridText.Body(GridText.Show(source)), 9, 2);
+            var row = (SimpleRow)source.Items[0];
+
+            row.Max -= 400000;
+            Assert.Equal("Valid", VisualStateManager.GetCurrentState(total));
+            Assert.True(source.IsValid);
+            Assert.Empty(source.ValidationErrors);
+
+            row.Max += 400000;
+            Assert.Equal("Invalid", VisualStateManager.GetCurrentState(total));
+            Assert.Equal(new[] { "Too much" }, source.ValidationErrors);
+        }
+
+        [Fact]
+        public void TriggeredSummariesFollowTheirTriggerColumns()
+        {
+            var salary = new List<DynamicHeader> { new DynamicHeader { Name = "Min", HeaderGroup = new OverallSalaryHeaderGroup() }, Max()[0] };
+            var source = new FluentGridSource(typeof(SimpleRow), Repository.GetSimpleRows())
+                .AddSummary(0, new DynamicHeaderCollection { new DynamicHeader { Name = "Employee name" } }, x => x.Values.Sum(v => v.Cast<double>().Sum()), salary);
+            var body = GridText.Body(GridText.Show(source));
+            Assert.Equal("1981740", GridText.Row(body, 9)[0]);
+
+            ((SimpleRow)source.Items[0]).Max += 1000;
+
+            Assert.Equal("1982740", GridText.Row(body, 9)[0]);
         }
 
         public class PlainRow
