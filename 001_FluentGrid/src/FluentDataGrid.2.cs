@@ -155,6 +155,7 @@ namespace FluentGrid
                     );
                     rowaction.Invoke(e.NewItems[0]); //устанавливаем обработчик сводки
                     SetSelectedRow(newitem.rowtoitem.Key);
+                    _data = _source.Items;
                     BuildSummary(null);
                     // Returning here skips the general remove and add path.
                     return;
@@ -723,6 +724,7 @@ namespace FluentGrid
             // A plain removal clears the selection, because the selected row may be gone.
             if (e.Action == NotifyCollectionChangedAction.Remove) //если удаление
                 SelectedItem = null; //убираем выделение
+            _data = _source.Items;
             BuildSummary(null);
         }
     }

@@ -88,6 +88,28 @@ namespace FluentGrid.Tests
         }
 
         [Fact]
+        public void TotalsFollowTheRowsTheGridShows()
+        {
+            var source = FluentGridSource.CreateFrom(new SummariesViewModel().SummariesSampleSource, _rows);
+            var body = GridText.Body(GridText.Show(source));
+            _rows.RemoveAt(0);
+            source.Items[0] = new SimpleRow(Guid.NewGuid(), "Zoe Quill", 1000, 2000);
+            Assert.Equal(new[] { "Total", "$613,500.00", "$1,248,240.00" }, GridText.Row(body, 8));
+
+            Func<FluentGridSource> ordered = () => FluentGridSource.CreateFrom(new SummariesViewModel().SummariesSampleSource,
+                new ObservableCollection<SimpleRow>(Repository.GetSimpleRows())).SetOrder(new DynamicHeader { Name = "Employee name" });
+            source = ordered();
+            body = GridText.Body(GridText.Show(source));
+            source.Items.Add(new SimpleRow(Guid.NewGuid(), "Bea Long", 1000, 2000));
+            Assert.Equal(new[] { "Total", "$667,500.00", "$1,317,240.00" }, GridText.Row(body, 10));
+
+            source = ordered();
+            body = GridText.Body(GridText.Show(source));
+            source.Items[0] = new SimpleRow(Guid.NewGuid(), "John Smith", 1000, 2000);
+            Assert.Equal(new[] { "Total", "$630,000.00", "$1,274,240.00" }, GridText.Row(body, 9));
+        }
+
+        [Fact]
         public void ChildAddedUnderALeafMakesItAParent()
         {
             var grid = ShowTree();
