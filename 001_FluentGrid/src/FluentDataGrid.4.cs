@@ -68,6 +68,11 @@ namespace FluentGrid {
 		private readonly List<FluentGridValidatableItem> _formatteditems = new List<FluentGridValidatableItem>();
 		private readonly List<object> _expandedHiearchies = new List<object>();
 
+		static FluentDataGrid() {
+			// Row properties such as Parent or Root are read as names, not as query keywords.
+			ParsingConfig.Default.AreContextKeywordsEnabled = false;
+		}
+
 		public FluentDataGrid() {
 			LayoutBuilder = new LayoutBuilder(this);
 		}

@@ -75,6 +75,23 @@ namespace FluentGrid.Tests
             public string Name { get; set; }
         }
 
+        public class Folder
+        {
+            public int Id { get; set; }
+            public int? Parent { get; set; }
+            public string Name { get; set; }
+        }
+
+        [Fact]
+        public void PropertiesNamedLikeQueryKeywordsFormTheTree()
+        {
+            var folders = new List<Folder> { new Folder { Id = 1, Name = "root" }, new Folder { Id = 2, Parent = 1, Name = "docs" }, new Folder { Id = 3, Name = "tmp" } };
+
+            var grid = GridText.Show(new FluentGridSource(typeof(Folder), folders).SetHieararchy("Parent", "Id", "Name"));
+
+            Assert.Equal(new[] { "root", "docs", "tmp" }, GridText.Rows(GridText.Body(grid)).Select(r => r.Last()));
+        }
+
         [Fact]
         public void BuildRefusesTreesItCannotForm()
         {
