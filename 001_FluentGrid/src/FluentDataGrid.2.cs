@@ -131,7 +131,7 @@ namespace FluentGrid
                         // so they reflect the new item. The row is drawn collapsed when some other
                         // row names this item as its parent.
                         level = gethiearachylevel.Invoke(e.NewItems[0], 0);
-                        mustbecollapsed = _rowToListItem.Any(x => Comparer<object>.Default.Compare(gethieararchytargetvalue.Invoke(x.Value), gethieararchybyvalue.Invoke(e.NewItems[0])) == 0);
+                        mustbecollapsed = _rowToListItem.Any(x => Comparer<object>.Default.Compare(gethieararchybyvalue.Invoke(x.Value), gethieararchytargetvalue.Invoke(e.NewItems[0])) == 0);
                     }
                     // The old cells of the row are removed before WriteData draws the new ones, so
                     // the row is not drawn twice.
@@ -586,19 +586,7 @@ namespace FluentGrid
                                         rowdef.Height = _body.RowDefinitions[_body.RowDefinitions.IndexOf(rowdef) - 1].Height;
                                     }
 
-                                    var parentrowtoitem =
-                                        _rowToListItem.Single(
-                                            x =>
-                                            _hieararchyequal.Invoke(
-                                                gethieararchytargetvalue.Invoke(x.Value), hieararchyvalue));
-
                                     _rowToListItem[insertat] = newitem;
-
-                                    var maxkey =
-                                        _rowToListItem.Where(x => _hieararchyequal.Invoke(gethieararchybyvalue.Invoke(x.Value), hieararchyvalue)).Select(x => x.Key).Max();
-
-                                    // Throws if the parent has no toggle state.
-                                    _body.RowDefinitions[maxkey].Height = _togllestates[parentrowtoitem.Key] ? new GridLength() : new GridLength(0.0);
 
                                     //перебор статесов
                                     foreach (var row in _togllestates.Where(x => x.Key >= insertat).OrderByDescending(x => x.Key).ToList())
@@ -606,6 +594,21 @@ namespace FluentGrid
                                         _togllestates.Remove(row.Key);
                                         _togllestates.Add(row.Key + 1, row.Value);
                                     }
+
+                                    var parentrowtoitem =
+                                        _rowToListItem.Single(
+                                            x =>
+                                            _hieararchyequal.Invoke(
+                                                gethieararchytargetvalue.Invoke(x.Value), hieararchyvalue));
+
+                                    var maxkey =
+                                        _rowToListItem.Where(x => _hieararchyequal.Invoke(gethieararchybyvalue.Invoke(x.Value), hieararchyvalue)).Select(x => x.Key).Max();
+
+                                    // A parent that is gaining its first child is recorded as
+                                    // expanded if it has no state yet.
+                                    if (!_togllestates.ContainsKey(parentrowtoitem.Key))
+                                        _togllestates.Add(parentrowtoitem.Key, true);
+                                    _body.RowDefinitions[maxkey].Height = _togllestates[parentrowtoitem.Key] ? new GridLength() : new GridLength(0.0);
                                 }
                                 else //вставка после дочерних записей родительского элемента
                                 {
