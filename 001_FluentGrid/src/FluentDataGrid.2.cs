@@ -27,10 +27,16 @@ namespace FluentGrid
         /// </summary>
         public void OnItemsSourceChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            // A full reset is not mirrored and throws NotSupportedException, so the bound list
-            // must only raise Add, Remove and Replace events.
+            // A full reset (a cleared list) is not mirrored row by row: the grid is built again
+            // from the list as it now is, with nothing selected.
             if (e.Action == NotifyCollectionChangedAction.Reset) //при сбросе всего списка данных
-                throw new NotSupportedException();
+            {
+                Children.Clear();
+                RowDefinitions.Clear();
+                SelectedItem = null;
+                Build(_source);
+                return;
+            }
               
             // Reads the sort property of an item by reflection. Sorting by a dynamic property is
             // not supported here and throws.

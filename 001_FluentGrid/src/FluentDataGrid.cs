@@ -22,7 +22,7 @@ namespace FluentGrid
         private void Build(object source)
         {
             var data = ((FluentGridSource)source).Items;
-            var summaries = ((FluentGridSource)source).Summaries;
+            var summaries = ((FluentGridSource)source).Summaries ?? new Dictionary<int, IDictionary<DynamicHeaderCollection, Func<IDictionary<DynamicHeader, IEnumerable>, object>>>();
             _validators = ((FluentGridSource)source).Validators;
             _cellvalidators = ((FluentGridSource)source).CellValidators;
 
@@ -60,6 +60,8 @@ namespace FluentGrid
             // Detach from the previous source before attaching to the new one; otherwise a rebuilt
             // grid would handle OnValidate once for every source it was ever given.
             if (_source != null) _source.OnValidate -= HandleValidateEvent;
+            // Likewise for the previous list's changes, which may be the same list again.
+            if (_source != null && _source.Items is INotifyCollectionChanged) ((INotifyCollectionChanged)_source.Items).CollectionChanged -= OnItemsSourceChanged;
             ((FluentGridSource) source).OnValidate += HandleValidateEvent;
             _source = ((FluentGridSource) source);
             

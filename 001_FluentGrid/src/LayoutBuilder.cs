@@ -38,7 +38,7 @@ namespace FluentGrid {
         public void Build(FluentGridSource source, out Grid body) {
             type = source.RowType;
             data = source.Items;
-            summaries = source.Summaries;
+            summaries = source.Summaries ?? new Dictionary<int, IDictionary<DynamicHeaderCollection, Func<IDictionary<DynamicHeader, IEnumerable>, object>>>();
             orderedby = source.OrderedBy;
             orderedbypropertyname = null;
             orderedbydynamic = false;
