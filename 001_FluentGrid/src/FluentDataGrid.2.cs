@@ -242,14 +242,15 @@ namespace FluentGrid
                     _rowToListItem.Remove(_rowToListItem.Last().Key);
 
                     // Rebuilds the bound list without the removed items. The listener is detached
-                    // while swapping, so assigning _source.Items does not feed back into this
+                    // while the same list is refilled, so the refill does not feed back into this
                     // handler.
                     var newsource = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(_rowdatatype));
                     foreach (var item in _source.Items)
                         if (!itemstoremove.Contains(item))
                             newsource.Add(item);
                     ((INotifyCollectionChanged)_source.Items).CollectionChanged -= OnItemsSourceChanged; //disable listener
-                    _source.Items = (IList)Activator.CreateInstance(typeof(ObservableCollection<>).MakeGenericType(_rowdatatype), new object[] { newsource });
+                    _source.Items.Clear();
+                    foreach (var item in newsource) _source.Items.Add(item);
                     ((INotifyCollectionChanged)_source.Items).CollectionChanged += OnItemsSourceChanged; //enable listener
                 }
             }
