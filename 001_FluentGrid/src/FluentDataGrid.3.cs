@@ -58,12 +58,12 @@ namespace FluentGrid
                     this._validatedsummaries[statevkey].Add(stateheadercollection);
                 }
 
-                // Reports validity per state. Each pass through the loop overwrites IsValid and
-                // the error list, so the last state in _validators.Keys sets the final values.
-                this._source.IsValid = this._summarydata[statevkey].All(x => string.IsNullOrEmpty(x.ErrorMessage));
+                // Reports validity over the summaries of every state, so an error of any state
+                // makes the source invalid and stays in the error list.
+                this._source.IsValid = this._summarydata.Values.SelectMany(x => x).All(x => string.IsNullOrEmpty(x.ErrorMessage));
 
                 this._source.UpdateErrorsList(
-                    (this._summarydata[statevkey]
+                    (this._summarydata.Values.SelectMany(x => x)
                             .Where(x => !string.IsNullOrEmpty(x.ErrorMessage))
                             .Select(x => x.ErrorMessage)).ToList());
             }
@@ -191,6 +191,7 @@ namespace FluentGrid
                         // and set result. If BuildSummary is itself running on the UI thread and
                         // ExecuteOnUI only queues the call, the wait never returns.
                         evt.WaitOne();
+                        evt.Dispose();
 
                         FluentGridSummaryItem state =
                             new FluentGridSummaryItem(result, columns.Min(), columns.Count
@@ -244,13 +245,13 @@ namespace FluentGrid
                         // that should be calculated based on this filter
                         if (this._triggers.ContainsKey(statevkey))
                         {
-                            // Concat can bring in a collection that is already in validcalcs, and
-                            // that summary is then recalculated twice.
+                            // Distinct keeps a collection that is already in validcalcs from being
+                            // recalculated twice.
                             validcalcs =
                                 validcalcs.Concat(
                                     this._triggers[statevkey].Where(x => x.Value
                                                                             .Exists(v => headerfilter.Equals(v)))
-                                                            .Select(x => x.Key)).ToList();
+                                                            .Select(x => x.Key)).Distinct().ToList();
                         }
 
                         summaries = validcalcs.ToList();
