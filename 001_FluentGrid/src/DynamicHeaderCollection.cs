@@ -23,9 +23,9 @@ namespace FluentGrid {
         }
 
         public override int GetHashCode() {
-            // Sorting by Name keeps the hash independent of order. For two headers with hashes h1
+            // Sorting the headers' hashes (0 for a null) keeps the result independent of order. For hashes h1
             // and h2 after sorting, the result is (17*23+h1)*23+h2, wrapping on overflow.
-            var c = this.OrderBy(x => x.Name).Aggregate(17, (current, val) => current*23 + val.GetHashCode());
+            var c = this.Select(x => x == null ? 0 : x.GetHashCode()).OrderBy(x => x).Aggregate(17, (current, val) => current*23 + val);
             return c;
         }
 

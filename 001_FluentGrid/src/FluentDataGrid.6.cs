@@ -178,7 +178,7 @@ namespace FluentGrid
                                     }
                                 };
 
-                                (model as INotifyPropertyChanged).PropertyChanged += handler;
+                                if (model is INotifyPropertyChanged) ((INotifyPropertyChanged)model).PropertyChanged += handler;
                             };
                         }
                         else

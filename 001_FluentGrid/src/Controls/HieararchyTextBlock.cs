@@ -31,12 +31,11 @@ namespace FluentGrid.Controls
         private Action<bool> _onStateChanged;
 
         /// <summary>
-        /// The new value is unboxed as bool, so IsExpanded is expected to be set only to true or
-        /// false.
+        /// The new value is read as a nullable bool; null counts as collapsed.
         /// </summary>
         private static void PropertyChangedCallback(DependencyObject dependencyObject,
             DependencyPropertyChangedEventArgs dependencyPropertyChangedEventArgs) {
-            ((HieararchyTextBlock) dependencyObject).RaiseCheckedStateChanged((bool) dependencyPropertyChangedEventArgs.NewValue);
+            ((HieararchyTextBlock) dependencyObject).RaiseCheckedStateChanged((bool?) dependencyPropertyChangedEventArgs.NewValue == true);
         }
 
         private void RaiseCheckedStateChanged(bool state) {
