@@ -262,9 +262,9 @@ namespace FluentGrid {
                             var setp = currentheader.MaxPos + 1;
                             // This is the gap between the two headers. If the current header ends
                             // at 4 and the next starts at 8, setp is 5 and count is 3, so the
-                            // swaps run between index 5 and index 8.
+                            // swaps run 5 with 8, 6 with 9 and so on, once for each column of the next header.
                             var count = nextheader.MinPos - currentheader.MaxPos - 1;
-                            for (int i = 0; i < globalheaders.Count(x => x.Key >= setp && x.Key <= setp + count); i++) {
+                            for (int i = 0; i < nextheader.MaxPos - nextheader.MinPos + 1; i++, setp++) {
                                 // Both dictionaries are keyed by column index and must be swapped
                                 // together. Otherwise a column would show one header but read
                                 // another property.
@@ -283,7 +283,7 @@ namespace FluentGrid {
 
             } else {
                 // union every one
-                var headerstounion = leveledSuperHeaders[level - 1].Where(x => headersToUnion.Contains(x.Key)).Select(x => x.Key);
+                var headerstounion = leveledSuperHeaders[level].Where(x => headersToUnion.Contains(x.Key)).SelectMany(x => x.Value);
                 unioner(level - 1, headerstounion);
             }
         }
