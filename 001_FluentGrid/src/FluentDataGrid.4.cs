@@ -332,7 +332,7 @@ namespace FluentGrid {
 											// calulate and set choosen summaryresults
 											DynamicHeaderCollection dynamics2 = dynamics;
 											( (BorderedTextBlock)valuelabel ).Text = dynamics2.DisplayCalulation(calculateSums(_orderedbydynamic ?
-												_getOrderedByPropertyValue(rowtoapply) : _orderedby , dynamics2));
+												_orderedby : _getOrderedByPropertyValue(rowtoapply) , dynamics2));
 										}
 									}
 								}

@@ -357,7 +357,7 @@ namespace FluentGrid
                                  {
                                      // Collects the items that point to this entry. A non-empty
                                      // result gives the entry a toggler instead of a plain label.
-                                     var childscompilled = source.Items.Cast<object>().Where(x => GetPropValue(x, hieararchytarget) == GetPropValue(entry, hieararchyby)).ToList();
+                                     var childscompilled = source.Items.Cast<object>().Where(x => Equals(GetPropValue(x, hieararchyby), GetPropValue(entry, hieararchytarget))).ToList();
 
                                      WriteData(source, columnstoprop, globalheaders, rowdatatype,
                                                  new List<object> { entry }, row, WriteMode.Insert, true, childscompilled.Count > 0, level, visualizehieararchyby);

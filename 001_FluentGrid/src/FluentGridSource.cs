@@ -210,7 +210,7 @@ namespace FluentGrid
             // stored before the summary is added, so they remain if that call throws.
             if (!Triggers.ContainsKey(level)) Triggers.Add(level, new Dictionary<DynamicHeaderCollection, DynamicHeaderCollection>());
             if (!Triggers[level].ContainsKey(key)) Triggers[level].Add(key, new DynamicHeaderCollection());
-            foreach (var itm in triggers.Concat(Triggers[level][key]).Distinct()) Triggers[level][key].Add(itm);
+            foreach (var itm in triggers.Except(Triggers[level][key]).ToList()) Triggers[level][key].Add(itm);
             return AddSummary(level, key, func);
         }
         /// <summary>
