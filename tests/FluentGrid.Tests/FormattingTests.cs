@@ -76,6 +76,29 @@ namespace FluentGrid.Tests
             Assert.Equal("2", Under(grid, "Alex", "C#"));
         }
 
+        public class PlainElement : IDynamicElement
+        {
+            public DynamicHeader Header { get; set; }
+            public object Value { get; set; }
+        }
+
+        public class BagRow : FluentGrid.Core.PropertyChangedBase
+        {
+            public string Name { get; set; }
+            public List<IDynamicElement> Bag { get; set; }
+        }
+
+        [Fact]
+        public void AFormattedElementColumnNeedsNoChangeNotificationFromItsElements()
+        {
+            var weight = new DynamicHeader { Name = "Weight" };
+            var rows = new List<BagRow> { new BagRow { Name = "A", Bag = new List<IDynamicElement> { new PlainElement { Header = weight, Value = 3 } } } };
+
+            var grid = new FluentDataGrid { Source = new FluentGridSource(typeof(BagRow), rows).AddFormatter(weight, (r, v) => v + " kg") };
+
+            Assert.Equal(new[] { "A", "3 kg" }, GridText.Rows(GridText.Body(grid))[0]);
+        }
+
         [Fact]
         public void ARowRepeatingAnElementHeaderIsRefused()
         {

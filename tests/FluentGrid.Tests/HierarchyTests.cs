@@ -55,6 +55,9 @@ namespace FluentGrid.Tests
             toggle(8).IsExpanded = false; // John Smith (10), now hidden itself
             toggle(5).IsExpanded = true;
             Assert.Equal(Enumerable.Range(9, 8), hidden());
+
+            toggle(5).IsExpanded = null;
+            Assert.Equal(Enumerable.Range(6, 11), hidden());
         }
 
         [Fact]

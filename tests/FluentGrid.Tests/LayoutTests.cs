@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using FluentGrid.Attributes;
 using System.Windows.Controls;
 using FluentGrid.Sample.Core;
 using FluentGrid.Sample.Functionality;
@@ -33,6 +35,32 @@ namespace FluentGrid.Tests
 
             Assert.Equal(new[] { new[] { null, null, "Marks" }, new[] { "Id", "Name", "C#", "Java", "HTML & CSS" } },
                 GridText.Rows(GridText.Header(grid)));
+        }
+
+        public class BonusGroup : DynamicHeader
+        {
+            public BonusGroup() { Name = "Bonus"; }
+        }
+
+        public class SplitGroupsRow
+        {
+            [DynamicHeader("Min", false, typeof(OverallSalaryHeaderGroup))] public double Min { get; set; }
+            [DynamicHeader("Max", false, typeof(OverallSalaryHeaderGroup))] public double Max { get; set; }
+            public string X { get; set; }
+            public string Y { get; set; }
+            [DynamicHeader("Low", false, typeof(BonusGroup))] public double Low { get; set; }
+            [DynamicHeader("High", false, typeof(BonusGroup))] public double High { get; set; }
+        }
+
+        [Fact]
+        public void ColumnsOfOneGroupAreMovedTogether()
+        {
+            var rows = new List<SplitGroupsRow> { new SplitGroupsRow { Min = 1, Max = 2, X = "x", Y = "y", Low = 3, High = 4 } };
+            var grid = new FluentDataGrid { Source = new FluentGridSource(typeof(SplitGroupsRow), rows) };
+
+            Assert.Equal(new[] { new[] { "Salary", "Bonus", null, null }, new[] { "Min", "Max", "Low", "High", "X", "Y" } },
+                GridText.Rows(GridText.Header(grid)));
+            Assert.Equal(new[] { "1", "2", "3", "4", "x", "y" }, GridText.Rows(GridText.Body(grid))[0]);
         }
 
         [Fact]

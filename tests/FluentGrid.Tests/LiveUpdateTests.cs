@@ -60,6 +60,9 @@ namespace FluentGrid.Tests
             Assert.Equal(new[] { "Dana Whitlow", "$16,500.00", "$26,000.00" }, GridText.Row(body, 0));
             Assert.Equal(new[] { "Total", "$629,000.00", "$1,272,240.00" }, GridText.Row(body, 8));
             Assert.Null(grid.SelectedItem);
+
+            _rows.Add(new SimpleRow(Guid.NewGuid(), "Zoe Quill", 1000, 2000));
+            Assert.Equal(new[] { "Zoe Quill", "$1,000.00", "$2,000.00" }, GridText.Row(body, 8));
         }
 
         [Fact]
@@ -71,6 +74,9 @@ namespace FluentGrid.Tests
 
             Assert.Equal(new[] { "John Smith", "Dana Whitlow", "Colin Barrow", "Owen Hartley", "Brad Pitt", "Angelina Jolie", "Total", null },
                 GridText.Names(grid));
+
+            _tree.Remove(_tree.Single(x => x.Id == 7));
+            Assert.DoesNotContain("Brad Pitt", GridText.Names(grid));
         }
 
         [Fact]
@@ -124,11 +130,70 @@ namespace FluentGrid.Tests
         }
 
         [Fact]
-        public void ResetIsRefused()
+        public void ReplacedTreeRowHasAToggleOnlyWhenItHasChildren()
         {
-            ShowSummaries();
+            var body = GridText.Body(ShowTree());
 
-            Assert.Throws<NotSupportedException>(() => _rows.Clear());
+            _tree[0] = new HierarchyRow(1, "Jon Smith", 37500, 43000);    // the root, row 0
+            _tree[5] = new HierarchyRow(6, 3, "Owen Hart", 14500, 25000); // a leaf, row 3
+
+            Assert.IsType<HieararchyTextBlock>(GridText.Cell(body, 0, 0));
+            Assert.IsType<BorderedTextBlock>(GridText.Cell(body, 3, 0));
+        }
+
+        [Fact]
+        public void ChildAddedToASortedTreeFollowsItsParentsToggle()
+        {
+            var grid = GridText.Show(FluentGridSource.CreateFrom(new HierarchyViewModel().HierarchySampleSource, _tree)
+                .SetOrder(new DynamicHeader { Name = "Name" }));
+            ((HieararchyTextBlock)GridText.Cell(GridText.Body(grid), 7, 0)).IsExpanded = false; // John Smith (10)
+
+            _tree.Add(new HierarchyRow(19, 4, "Aaron Bell", 20000, 30000)); // under Irene Castell (4), row 6
+            _tree.Add(new HierarchyRow(20, 5, "Angel Ray", 20000, 30000));  // under the leaf Angelina Jolie (5)
+
+            Assert.Equal(new[] { "John Smith", "Dana Whitlow", "Aaron Bell", "Angel Ray", "Angelina Jolie", "Colin Barrow", "Brad Pitt",
+                "Owen Hartley", "Irene Castell", "John Smith", "Nora Finch", "Victor Lane", "Total", null }, GridText.Names(grid));
+        }
+
+        [Fact]
+        public void ClearEmptiesTheGridWhichGoesOnFollowingTheList()
+        {
+            var grid = ShowSummaries();
+            grid.SelectedItem = _rows[1];
+
+            _rows.Clear();
+            Assert.Equal(new[] { "Total", "$0.00", "$0.00" }, GridText.Row(GridText.Body(grid), 0));
+            Assert.Null(grid.SelectedItem);
+
+            _rows.Add(new SimpleRow(Guid.NewGuid(), "Zoe Quill", 1000, 2000));
+            Assert.Equal(new[] { "Zoe Quill", "Total", "Average" }, GridText.Names(grid));
+        }
+
+        [Fact]
+        public void AGridFollowsOnlyTheListOfItsCurrentSource()
+        {
+            var other = new ObservableCollection<SimpleRow>(Repository.GetSimpleRows());
+            var grid = ShowSummaries();
+            grid.Source = FluentGridSource.CreateFrom(new SummariesViewModel().SummariesSampleSource, other);
+            grid.Source = FluentGridSource.CreateFrom(new SummariesViewModel().SummariesSampleSource, other);
+
+            _rows.Add(new SimpleRow(Guid.NewGuid(), "Old List", 1000, 2000));
+            other.Add(new SimpleRow(Guid.NewGuid(), "Zoe Quill", 1000, 2000));
+
+            Assert.Equal(Repository.GetSimpleRows().Select(r => r.Name).Concat(new[] { "Zoe Quill", "Total", "Average" }), GridText.Names(grid));
+        }
+
+        [Fact]
+        public void ASourceWithoutSummariesShowsAndFollowsItsRows()
+        {
+            var grid = GridText.Show(new FluentGridSource(typeof(SimpleRow), _rows) { Summaries = null });
+
+            _rows.Add(new SimpleRow(Guid.NewGuid(), "Zoe Quill", 1000, 2000));
+
+            Assert.Equal(Repository.GetSimpleRows().Select(r => r.Name).Concat(new[] { "Zoe Quill" }), GridText.Names(grid));
+            var example = new ExampleViewModel().DynamicExampleSource;
+            example.Summaries = null;
+            Assert.Equal(new[] { "1", "2", "3" }, GridText.Names(GridText.Show(example)));
         }
     }
 }

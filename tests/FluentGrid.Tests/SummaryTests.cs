@@ -75,6 +75,11 @@ namespace FluentGrid.Tests
             Assert.False(source.IsValid);
             Assert.Equal(new[] { "Too much" }, source.ValidationErrors);
             Assert.Equal("Invalid", VisualStateManager.GetCurrentState(total));
+
+            var twoLevels = MaxTotalChecked(false).AddSummary(1, Max(), x => "Average").AddValidator(1, Max(), x => null);
+            GridText.Show(twoLevels);
+            Assert.False(twoLevels.IsValid);
+            Assert.Equal(new[] { "Too much" }, twoLevels.ValidationErrors);
         }
 
         [Fact]
@@ -114,6 +119,21 @@ namespace FluentGrid.Tests
             ((SimpleRow)source.Items[0]).Max += 1000;
 
             Assert.Equal("1982740", GridText.Row(body, 9)[0]);
+
+            int runs = 0;
+            var selfTriggered = new FluentGridSource(typeof(SimpleRow), Repository.GetSimpleRows()).AddSummary(0, Max(), x => ++runs, Max());
+            GridText.Show(selfTriggered);
+            ((SimpleRow)selfTriggered.Items[0]).Max += 1000;
+            Assert.Equal(2, runs);
+        }
+
+        [Fact]
+        public void HeaderCollectionsHashAlikeWhenEqual()
+        {
+            var salary = new DynamicHeader { Name = "Min", HeaderGroup = new OverallSalaryHeaderGroup() };
+            var plain = new DynamicHeader { Name = "Min" };
+
+            Assert.Equal(new DynamicHeaderCollection { salary, plain }.GetHashCode(), new DynamicHeaderCollection { plain, salary }.GetHashCode());
         }
 
         public class PlainRow
