@@ -262,7 +262,7 @@ namespace FluentGrid {
                             var setp = currentheader.MaxPos + 1;
                             // This is the gap between the two headers. If the current header ends
                             // at 4 and the next starts at 8, setp is 5 and count is 3, so the
-                            // swaps run 5 with 8, 6 with 9 and so on, once for each column of the next header.
+                            // swaps run 5 with 8, 6 with 9 and so on, one per column of the next header.
                             var count = nextheader.MinPos - currentheader.MaxPos - 1;
                             for (int i = 0; i < nextheader.MaxPos - nextheader.MinPos + 1; i++, setp++) {
                                 // Both dictionaries are keyed by column index and must be swapped
