@@ -31,10 +31,8 @@ namespace FluentGrid
             // from the list as it now is, with nothing selected.
             if (e.Action == NotifyCollectionChangedAction.Reset) //при сбросе всего списка данных
             {
-                Children.Clear();
-                RowDefinitions.Clear();
                 SelectedItem = null;
-                Build(_source);
+                Rebuild(_source);
                 return;
             }
               

@@ -96,10 +96,16 @@ namespace FluentGrid {
 		/// A new source replaces whatever the previous one built.
 		/// </summary>
 		private static void OnSourceChanged(DependencyObject d , DependencyPropertyChangedEventArgs e) {
-			var grid = (FluentDataGrid)d;
-			grid.Children.Clear();
-			grid.RowDefinitions.Clear();
-			if ( e.NewValue != null ) grid.Build(e.NewValue);
+			( (FluentDataGrid)d ).Rebuild(e.NewValue);
+		}
+
+		/// <summary>
+		/// Drops what the grid shows and builds it from the source, when there is one.
+		/// </summary>
+		private void Rebuild(object source) {
+			Children.Clear();
+			RowDefinitions.Clear();
+			if ( source != null ) Build(source);
 		}
 
 		private static object GetPropValue(object item , string propertyName) {
