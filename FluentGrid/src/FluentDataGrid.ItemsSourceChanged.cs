@@ -119,8 +119,8 @@ namespace FluentGrid
                     throw new InvalidOperationException(string.Format("Ошибка замены элемента внутреннего словаря данных ({0}, {1})", e.NewItems.Count, e.OldItems.Count));
                 // The match uses reference equality on the old item, so an equal but distinct
                 // instance is not found.
-                Func<at<int, object>, bool> condition = x => x.Value == e.OldItems[0];
-                var newitem = new { rowtoitem = _rowToListItem.Select(x => new at<int,object>(x.Key,x.Value)).SingleOrDefault(condition) };
+                Func<KeyValue<int, object>, bool> condition = x => x.Value == e.OldItems[0];
+                var newitem = new { rowtoitem = _rowToListItem.Select(x => new KeyValue<int,object>(x.Key,x.Value)).SingleOrDefault(condition) };
                 if (newitem.rowtoitem == null)
                     throw new InvalidOperationException("Ошибка замены элемента внутреннего словаря данных, не удалось найти соответствующий элемент");
                 if ((string.IsNullOrEmpty(_orderedbypropertyname) || filtercondition.Invoke(newitem.rowtoitem.Key, newitem.rowtoitem.Value)) &&
@@ -193,7 +193,7 @@ namespace FluentGrid
 
                     // Uses reference equality. A row that is not found throws instead of
                     // desynchronising the grid.
-                    var removeditem = _rowToListItem.Select(x => new at<int, object>(x.Key, x.Value)).SingleOrDefault(y => y.Value == oldrow);
+                    var removeditem = _rowToListItem.Select(x => new KeyValue<int, object>(x.Key, x.Value)).SingleOrDefault(y => y.Value == oldrow);
                     if (removeditem == null)
                         throw new InvalidOperationException("Не удалось найти элемент для удаления в коллекции _rowToListItem");
 
@@ -308,7 +308,7 @@ namespace FluentGrid
                                                                                                                x.Value,
                                                                                                                null)).Select(
                                                                                                                    x =>
-                                                                                                                   new at<int, object>(x.Key, x.Value)).FirstOrDefault();
+                                                                                                                   new KeyValue<int, object>(x.Key, x.Value)).FirstOrDefault();
                             if (fwditem != null) //вставка перед элементом 
                             {
                                 // Keys are copied upward in ascending order, so each value
@@ -499,7 +499,7 @@ namespace FluentGrid
                                                                                                                        x.
                                                                                                                            Value,
                                                                                                                        null)).
-                                    Select(x => new at<int, object>(x.Key, x.Value)).
+                                    Select(x => new KeyValue<int, object>(x.Key, x.Value)).
                                     FirstOrDefault();
                                 if (fwditem != null) //вставка перед элементом 
                                 {
@@ -564,7 +564,7 @@ namespace FluentGrid
                                                                    comparer.Compare(prop.GetValue(x.Value, null),
                                                                                     filtervalue) >= 0).OrderBy(x =>
                                                                                                                prop.GetValue(x.Value, null)).
-                                    Select(x => new at<int, object>(x.Key, x.Value)).
+                                    Select(x => new KeyValue<int, object>(x.Key, x.Value)).
                                     FirstOrDefault();
                                 if (fwditem != null) //вставка перед элементом
                                 {

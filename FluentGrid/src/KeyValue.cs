@@ -3,11 +3,9 @@ namespace FluentGrid
     /// <summary>
     /// A key and its value; a class, so a search that finds nothing gives null.
     /// </summary>
-#pragma warning disable CS8981 // the grid's callers name it in lower case
-    class at<TKey, TValue>
-#pragma warning restore CS8981
+    class KeyValue<TKey, TValue>
     {
-        public at(TKey key, TValue value)
+        public KeyValue(TKey key, TValue value)
         {
             Key = key;
             Value = value;
