@@ -46,18 +46,18 @@ namespace FluentGrid
                                                       }
                                                       return _rowdatatype.GetProperty(_orderedbypropertyname).GetValue(value, null);
                                                   };
-            Func<object, object> gethieararchybyvalue = (value) => _rowdatatype.GetProperty(_hieararchyby).GetValue(value, null);
-            Func<object, object> gethieararchytargetvalue = (value) => _rowdatatype.GetProperty(_hieararchytarget).GetValue(value, null);
-            Func<object, int, int> gethiearachylevel = null;
+            Func<object, object> gethierarchybyvalue = (value) => _rowdatatype.GetProperty(_hierarchyby).GetValue(value, null);
+            Func<object, object> gethierarchytargetvalue = (value) => _rowdatatype.GetProperty(_hierarchytarget).GetValue(value, null);
+            Func<object, int, int> gethierarchylevel = null;
             // Counts how many ancestors an item has. It looks for a row whose target value matches
             // the item's parent value, then recurses from that row. A root item returns the
             // starting level, and a grandchild called with 0 returns 2. A cycle in the parent
             // links would recurse without end.
-            gethiearachylevel = (value, level) =>
+            gethierarchylevel = (value, level) =>
                                 {
-                                    var parentrowid = _rowToListItem.Where(x => _hieararchyequal.Invoke(gethieararchytargetvalue.Invoke(x.Value), gethieararchybyvalue.Invoke(value))).Select(x => (int?)x.Key).FirstOrDefault();
+                                    var parentrowid = _rowToListItem.Where(x => _hierarchyequal.Invoke(gethierarchytargetvalue.Invoke(x.Value), gethierarchybyvalue.Invoke(value))).Select(x => (int?)x.Key).FirstOrDefault();
                                     if (parentrowid != null)
-                                        return gethiearachylevel.Invoke(_rowToListItem[parentrowid.Value], level + 1);
+                                        return gethierarchylevel.Invoke(_rowToListItem[parentrowid.Value], level + 1);
                                     return level;
                                 };
 
@@ -124,18 +124,18 @@ namespace FluentGrid
                 if (newitem.rowtoitem == null)
                     throw new InvalidOperationException("Ошибка замены элемента внутреннего словаря данных, не удалось найти соответствующий элемент");
                 if ((string.IsNullOrEmpty(_orderedbypropertyname) || filtercondition.Invoke(newitem.rowtoitem.Key, newitem.rowtoitem.Value)) &&
-                    (string.IsNullOrEmpty(_hieararchyby) || Comparer<object>.Default.Compare(gethieararchybyvalue.Invoke(e.NewItems[0]), gethieararchybyvalue.Invoke(e.OldItems[0])) == 0))
+                    (string.IsNullOrEmpty(_hierarchyby) || Comparer<object>.Default.Compare(gethierarchybyvalue.Invoke(e.NewItems[0]), gethierarchybyvalue.Invoke(e.OldItems[0])) == 0))
                 {
                     _rowToListItem[newitem.rowtoitem.Key] = e.NewItems[0];
                     int level = 0;
                     bool mustbecollapsed = false;
-                    if (!string.IsNullOrEmpty(_hieararchyby))
+                    if (!string.IsNullOrEmpty(_hierarchyby))
                     {
                         // The level and collapse flag are recomputed after the mapping is updated,
                         // so they reflect the new item. The row is drawn collapsed when some other
                         // row names this item as its parent.
-                        level = gethiearachylevel.Invoke(e.NewItems[0], 0);
-                        mustbecollapsed = _rowToListItem.Any(x => Comparer<object>.Default.Compare(gethieararchybyvalue.Invoke(x.Value), gethieararchytargetvalue.Invoke(e.NewItems[0])) == 0);
+                        level = gethierarchylevel.Invoke(e.NewItems[0], 0);
+                        mustbecollapsed = _rowToListItem.Any(x => Comparer<object>.Default.Compare(gethierarchybyvalue.Invoke(x.Value), gethierarchytargetvalue.Invoke(e.NewItems[0])) == 0);
                     }
                     // The old cells of the row are removed before WriteData draws the new ones, so
                     // the row is not drawn twice.
@@ -152,10 +152,10 @@ namespace FluentGrid
                         e.NewItems, 
                         newitem.rowtoitem.Key, 
                         WriteMode.Update, 
-                        !string.IsNullOrEmpty(_hieararchyby), 
+                        !string.IsNullOrEmpty(_hierarchyby), 
                         mustbecollapsed, 
                         level,
-                        _visualizehieararchyby
+                        _visualizehierarchyby
                     );
                     rowaction.Invoke(e.NewItems[0]); //устанавливаем обработчик сводки
                     SetSelectedRow(newitem.rowtoitem.Key);
@@ -175,9 +175,9 @@ namespace FluentGrid
                     itemstoremove.Add(olditem);
                 // Descendants of each removed item are removed as well, because their rows would
                 // have no parent left.
-                if (!string.IsNullOrEmpty(_hieararchyby)) //если иерархия, то помимо удаляемой записи надо удалить все записи зависящие от нее
+                if (!string.IsNullOrEmpty(_hierarchyby)) //если иерархия, то помимо удаляемой записи надо удалить все записи зависящие от нее
                 {
-                    foreach (var oldparentrecord in e.OldItems.Cast<object>().SelectMany(p => GetHiearachyChilds(p, false).Select(x => x.Value)).ToList())
+                    foreach (var oldparentrecord in e.OldItems.Cast<object>().SelectMany(p => GetHierarchyChildren(p, false).Select(x => x.Value)).ToList())
                     {
                         itemstoremove.Add(oldparentrecord);
                     }
@@ -272,7 +272,7 @@ namespace FluentGrid
 
                     var newitem = datarecord;
 
-                    if (string.IsNullOrEmpty(_hieararchyby)) //плоская структура
+                    if (string.IsNullOrEmpty(_hierarchyby)) //плоская структура
                     {
                         // With no sort and no hierarchy, the item goes after the last data row.
                         // Controls from the row just above the summary index on (the summary rows)
@@ -359,13 +359,13 @@ namespace FluentGrid
  
                     else
                     {
-                        var hieararchyvalue = gethieararchybyvalue.Invoke(newitem);
+                        var hierarchyvalue = gethierarchybyvalue.Invoke(newitem);
 
                         if (string.IsNullOrEmpty(_orderedbypropertyname)) //иерархия без фильтра
                         {
                             // A root item in an unsorted hierarchy is appended at the end, like a
                             // flat row.
-                            if (hieararchyvalue == null) //если это корневая запись, то пользуемся простой логикой
+                            if (hierarchyvalue == null) //если это корневая запись, то пользуемся простой логикой
                             {
                                 foreach (var control in _body.Children.Where(x => (int)x.GetValue(Grid.RowProperty) >= _summaryrowindex - 1).ToList())
                                 {
@@ -381,19 +381,19 @@ namespace FluentGrid
                                 // after the last sibling's whole subtree. Example: if the last
                                 // sibling is at row 4 with children at rows 5 and 6, the item is
                                 // inserted at row 7.
-                                var siblings = _rowToListItem.Where(x => _hieararchyequal(gethieararchybyvalue.Invoke(x.Value), hieararchyvalue)).ToList();
+                                var siblings = _rowToListItem.Where(x => _hierarchyequal(gethierarchybyvalue.Invoke(x.Value), hierarchyvalue)).ToList();
 
                                 if (siblings.Any()) //вставка после последней равноуровневой записи и ее дочерних записей
                                 {
                                     var lastsibling = siblings.Max(x => x.Key);
-                                    insertat = GetHiearachyChilds(_rowToListItem[lastsibling], false).Select(x => x.Key).Concat(new[] { lastsibling }).Max() + 1;
+                                    insertat = GetHierarchyChildren(_rowToListItem[lastsibling], false).Select(x => x.Key).Concat(new[] { lastsibling }).Max() + 1;
                                 }
                                 else //вставка сразу после родительской записи
                                 {
                                     // The first child of a parent goes right after the parent.
                                     // Single throws unless exactly one row has the matching target
                                     // value.
-                                    insertat = _rowToListItem.Single(x => _hieararchyequal(gethieararchytargetvalue.Invoke(x.Value), hieararchyvalue)).Key + 1;
+                                    insertat = _rowToListItem.Single(x => _hierarchyequal(gethierarchytargetvalue.Invoke(x.Value), hierarchyvalue)).Key + 1;
                                 }
 
                                 foreach (var shiftedkvp in _rowToListItem.Where(x => x.Key >= insertat).ToList())
@@ -424,7 +424,7 @@ namespace FluentGrid
                                     rowdef.Height = _body.RowDefinitions[_body.RowDefinitions.IndexOf(rowdef) - 1].Height;
                                 }
 
-                                var parentrowtoitem = _rowToListItem.Single(x => _hieararchyequal(gethieararchytargetvalue.Invoke(x.Value), hieararchyvalue));
+                                var parentrowtoitem = _rowToListItem.Single(x => _hierarchyequal(gethierarchytargetvalue.Invoke(x.Value), hierarchyvalue));
 
                                 // A parent that is gaining its first child is recorded as
                                 // expanded if it has no state yet.
@@ -453,8 +453,8 @@ namespace FluentGrid
                                     WriteMode.Update, 
                                     true, 
                                     true, 
-                                    gethiearachylevel.Invoke(parentrowtoitem.Value, 0),
-                                    _visualizehieararchyby
+                                    gethierarchylevel.Invoke(parentrowtoitem.Value, 0),
+                                    _visualizehierarchyby
                                 );
 
                                 if (SelectedItem == parentrowtoitem.Value)
@@ -474,8 +474,8 @@ namespace FluentGrid
                                 WriteMode.Update,
                                 true,
                                 false,
-                                gethiearachylevel.Invoke(newitem, 0),
-                                _visualizehieararchyby
+                                gethierarchylevel.Invoke(newitem, 0),
+                                _visualizehierarchyby
                             );
                         }
                         else //иерархия с фильтром
@@ -486,7 +486,7 @@ namespace FluentGrid
                             }
                             // A sorted root row is inserted by sort value, in the same way as in
                             // the flat sorted case.
-                            if (hieararchyvalue == null) //если это корневая запись, то пользуемся простой логикой
+                            if (hierarchyvalue == null) //если это корневая запись, то пользуемся простой логикой
                             {
                                 var filtervalue = getfiltervalue.Invoke(newitem);
                                 var comparer = Comparer<object>.Default;
@@ -603,11 +603,11 @@ namespace FluentGrid
                                     var parentrowtoitem =
                                         _rowToListItem.Single(
                                             x =>
-                                            _hieararchyequal.Invoke(
-                                                gethieararchytargetvalue.Invoke(x.Value), hieararchyvalue));
+                                            _hierarchyequal.Invoke(
+                                                gethierarchytargetvalue.Invoke(x.Value), hierarchyvalue));
 
                                     var maxkey =
-                                        _rowToListItem.Where(x => _hieararchyequal.Invoke(gethieararchybyvalue.Invoke(x.Value), hieararchyvalue)).Select(x => x.Key).Max();
+                                        _rowToListItem.Where(x => _hierarchyequal.Invoke(gethierarchybyvalue.Invoke(x.Value), hierarchyvalue)).Select(x => x.Key).Max();
 
                                     // A parent that is gaining its first child is recorded as
                                     // expanded if it has no state yet.
@@ -620,11 +620,11 @@ namespace FluentGrid
                                     var parentrowtoitem =
                                         _rowToListItem.Single(
                                             x =>
-                                            _hieararchyequal.Invoke(
-                                                gethieararchytargetvalue.Invoke(x.Value), hieararchyvalue));
-                                    List<int> newitemhiearchychilds = GetHiearachyChilds(parentrowtoitem.Value, false).Select(x => x.Key).ToList();
-                                    int index = newitemhiearchychilds.Any()
-                                                       ? newitemhiearchychilds.Max()
+                                            _hierarchyequal.Invoke(
+                                                gethierarchytargetvalue.Invoke(x.Value), hierarchyvalue));
+                                    List<int> newitemhierarchychildren = GetHierarchyChildren(parentrowtoitem.Value, false).Select(x => x.Key).ToList();
+                                    int index = newitemhierarchychildren.Any()
+                                                       ? newitemhierarchychildren.Max()
                                                        : parentrowtoitem.Key;
 
                                     foreach (
@@ -654,7 +654,7 @@ namespace FluentGrid
                                     }
 
                                     var maxkey =
-                                        _rowToListItem.Where(x => _hieararchyequal.Invoke(gethieararchybyvalue.Invoke(x.Value), hieararchyvalue)).Select(x => x.Key).Max();
+                                        _rowToListItem.Where(x => _hierarchyequal.Invoke(gethierarchybyvalue.Invoke(x.Value), hierarchyvalue)).Select(x => x.Key).Max();
 
                                     // A parent that is gaining its first child is recorded as
                                     // expanded if it has no state yet.
@@ -696,8 +696,8 @@ namespace FluentGrid
                                         WriteMode.Update, 
                                         true, 
                                         true, 
-                                        gethiearachylevel.Invoke(parentrowtoitem.Value, 0),
-                                        _visualizehieararchyby
+                                        gethierarchylevel.Invoke(parentrowtoitem.Value, 0),
+                                        _visualizehierarchyby
                                     );
 
                                     if (SelectedItem == parentrowtoitem.Value)
@@ -716,8 +716,8 @@ namespace FluentGrid
                                 WriteMode.Update,
                                 true,
                                 false,
-                                gethiearachylevel.Invoke(newitem, 0),
-                                _visualizehieararchyby
+                                gethierarchylevel.Invoke(newitem, 0),
+                                _visualizehierarchyby
                             );
                         }
                     }

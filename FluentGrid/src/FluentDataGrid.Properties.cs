@@ -60,13 +60,13 @@ namespace FluentGrid {
 		private string _orderedbypropertyname;
 		private bool _orderedbydynamic;
 		private DynamicHeader _orderedby;
-		private string _hieararchyby;
-		private string _hieararchytarget;
-		private string _visualizehieararchyby;
-		private readonly Func<object, object, bool> _hieararchyequal = (x, y) => Equals(x, y);
+		private string _hierarchyby;
+		private string _hierarchytarget;
+		private string _visualizehierarchyby;
+		private readonly Func<object, object, bool> _hierarchyequal = (x, y) => Equals(x, y);
 		private bool _validateafterbuild;
 		private readonly List<FluentGridValidatableItem> _formatteditems = new List<FluentGridValidatableItem>();
-		private readonly List<object> _expandedHiearchies = new List<object>();
+		private readonly List<object> _expandedHierarchies = new List<object>();
 
 		static FluentDataGrid() {
 			// Row properties such as Parent or Root are read as names, not as query keywords.
@@ -139,14 +139,14 @@ namespace FluentGrid {
 		}
 
 		/// <summary>
-		/// Shows each row whose ancestors are all in _expandedHiearchies and hides the others.
+		/// Shows each row whose ancestors are all in _expandedHierarchies and hides the others.
 		/// </summary>
 		private void FillRows() {
 			foreach ( KeyValuePair<int , object> row in _rowToListItem ) {
 				object parent = row.Value;
 				bool shown = true;
-				while ( shown && ( parent = _rowToListItem.Values.FirstOrDefault(p => _hieararchyequal(GetHierarchyTarget(p) , GetHieararchyValue(parent))) ) != null )
-					shown = _expandedHiearchies.Contains(parent);
+				while ( shown && ( parent = _rowToListItem.Values.FirstOrDefault(p => _hierarchyequal(GetHierarchyTarget(p) , GetHierarchyValue(parent))) ) != null )
+					shown = _expandedHierarchies.Contains(parent);
 				_body.RowDefinitions[ row.Key ].Height = shown ? new GridLength() : new GridLength(0);
 			}
 		}
@@ -161,7 +161,7 @@ namespace FluentGrid {
 		}
 
 		private Control AddFormattedTextBlockElement(Grid target,
-													 bool ishieararchypart,
+													 bool ishierarchypart,
 													 int level,
 													 bool isdatarow,
 													 object model,
@@ -189,7 +189,7 @@ namespace FluentGrid {
 				// header, so level 1 gives a left margin of 40; other cells use the rule's own
 				// Indent.
 				control.SetValue(RotateBorderedTextBlock.MarProperty,
-								 ishieararchypart ? new Thickness(20 * ( level + 1 ) , 0 , 0 , 0) : new Thickness(rules.Indent , 0 , 0 , 0));
+								 ishierarchypart ? new Thickness(20 * ( level + 1 ) , 0 , 0 , 0) : new Thickness(rules.Indent , 0 , 0 , 0));
 			} else {
 				control = new BorderedTextBlock();
 				control.SetBinding(BorderedTextBlock.TextProperty ,
@@ -199,7 +199,7 @@ namespace FluentGrid {
 									   new Binding { Source = model , Path = new PropertyPath(errormessagepath) });
 				}
 				control.SetValue(BorderedTextBlock.MarProperty ,
-								 ishieararchypart ? new Thickness(20 * ( level + 1 ) , 0 , 0 , 0) : new Thickness(rules.Indent , 0 , 0 , 0));
+								 ishierarchypart ? new Thickness(20 * ( level + 1 ) , 0 , 0 , 0) : new Thickness(rules.Indent , 0 , 0 , 0));
 			}
 			control.FontWeight = rules.FontWeight;
 			control.FontStyle = rules.FontStyle;
@@ -222,7 +222,7 @@ namespace FluentGrid {
 			return control;
 		}
 
-		private Control AddFormattedHieararchyBlockElement(Grid target,
+		private Control AddFormattedHierarchyBlockElement(Grid target,
 														  int level,
 														  object model,
 														  bool supportValidation,
@@ -253,13 +253,13 @@ namespace FluentGrid {
 			// rebuild that FillRows performs. Contains guards keep the list free of duplicates.
 			block.OnStateChanged += (stateisexpanded) => {
 				if ( stateisexpanded ) {
-					if ( !_expandedHiearchies.Contains(model) )
-						_expandedHiearchies.Add(model);
+					if ( !_expandedHierarchies.Contains(model) )
+						_expandedHierarchies.Add(model);
 				} else {
-					if ( _expandedHiearchies.Contains(model) )
-						_expandedHiearchies.Remove(model);
+					if ( _expandedHierarchies.Contains(model) )
+						_expandedHierarchies.Remove(model);
 				}
-				// Every toggle rebuilds all rows, including this block, from _expandedHiearchies.
+				// Every toggle rebuilds all rows, including this block, from _expandedHierarchies.
 				FillRows();
 			};
 			// Header blocks indent 20 per level without the extra step, so level 1 gives 20.
@@ -298,12 +298,12 @@ namespace FluentGrid {
 			return _rowdatatype.GetProperty(_orderedbypropertyname).GetValue(value,null);
 		}
 
-		private object GetHieararchyValue(object value) {
-			return _rowdatatype.GetProperty(_hieararchyby).GetValue(value , null);
+		private object GetHierarchyValue(object value) {
+			return _rowdatatype.GetProperty(_hierarchyby).GetValue(value , null);
 		}
 
 		private object GetHierarchyTarget(object value) {
-			return _rowdatatype.GetProperty(_hieararchytarget).GetValue(value , null);
+			return _rowdatatype.GetProperty(_hierarchytarget).GetValue(value , null);
 		}
 
 		/// <summary>
@@ -374,8 +374,8 @@ namespace FluentGrid {
 		/// Returns only the child row objects for one level, dropping the keys the pair sequence
 		/// carries.
 		/// </summary>
-		private IEnumerable<object> _getLevelChilds(object p) {
-			return GetHiearachyChilds(p , false).Select(x => x.Value);
+		private IEnumerable<object> _getLevelChildren(object p) {
+			return GetHierarchyChildren(p , false).Select(x => x.Value);
 		}
 	}
 }

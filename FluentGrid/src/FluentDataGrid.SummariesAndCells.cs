@@ -372,16 +372,16 @@ namespace FluentGrid
         /// Shorthand overload that centers content in both directions, uses regular weight and
         /// leaves the background unset.
         /// </summary>
-        private Control AddTextBlockElement(Grid target, bool ishieararchypart, int level, bool isdatarow, 
+        private Control AddTextBlockElement(Grid target, bool ishierarchypart, int level, bool isdatarow, 
             object model, bool supportValidation, string path, string errormessagepath, bool rotate
                                             , int column, int row, int columnSpan, int rowSpan)
         {
-            return this.AddTextBlockElement(target, ishieararchypart, level, isdatarow, model, supportValidation, path, errormessagepath, rotate,
+            return this.AddTextBlockElement(target, ishierarchypart, level, isdatarow, model, supportValidation, path, errormessagepath, rotate,
                                             column, row, columnSpan, rowSpan, VerticalAlignment.Center, HorizontalAlignment.Center, false, null);
         }
 
         private Control AddTextBlockElement(
-            Grid target, bool ishieararchypart, int level, bool isdatarow
+            Grid target, bool ishierarchypart, int level, bool isdatarow
             , object model, bool supportValidation, string path, string errormessagepath
             , bool rotate, int column, int row, int columnSpan, int rowSpan
             , VerticalAlignment verticalAlignment, HorizontalAlignment horizontalAlignment
@@ -402,7 +402,7 @@ namespace FluentGrid
                 // The indent grows with level: 20 px for level 0 and 40 px for level 1. Hierarchy
                 // blocks use 20 * level, so leaf cells sit one step further in than their parent
                 // block.
-                if (ishieararchypart)
+                if (ishierarchypart)
                     element.SetValue(RotateBorderedTextBlock.MarProperty, new Thickness(20 * (level + 1), 0, 0, 0));
 
                 if (supportValidation)
@@ -422,7 +422,7 @@ namespace FluentGrid
                     Path = new PropertyPath(path)
                 });
 
-                if (ishieararchypart)
+                if (ishierarchypart)
                     element.SetValue(BorderedTextBlock.MarProperty, new Thickness(20 * (level + 1), 0, 0, 0));
 
                 if (supportValidation)
@@ -462,7 +462,7 @@ namespace FluentGrid
         #region AddHierarchyBlock
 
         /// <summary>
-        /// Adds hieararchy block element for model that have child collection
+        /// Adds hierarchy block element for model that have child collection
         /// </summary>
         /// <param name="target">Target grid where element will be added</param>
         /// <param name="level">Nest level of child elements</param>
@@ -478,7 +478,7 @@ namespace FluentGrid
         /// <param name="bold">Making content bold </param>
         /// <param name="solidColor">Background color</param>
         /// <returns>Added element</returns>
-        private Control AddHieararchyBlockElement(Grid target, int level, object model, bool supportValidation, string path, string errormessagepath
+        private Control AddHierarchyBlockElement(Grid target, int level, object model, bool supportValidation, string path, string errormessagepath
             , bool rotate, bool isexpanded, int column, int row, int columnSpan, int rowSpan, VerticalAlignment verticalAlignment
             , HorizontalAlignment horizontalAlignment, bool bold, SolidColorBrush solidColor)
         {
@@ -504,7 +504,7 @@ namespace FluentGrid
                                             // The row is read when the event fires rather than
                                             // when the block is created, so it follows any later
                                             // Grid.Row change on the block.
-                                            this.HiearachyTextBlockStateChanged(Grid.GetRow(block), state);
+                                            this.HierarchyTextBlockStateChanged(Grid.GetRow(block), state);
                                         };
 
             Control output = block;
@@ -537,7 +537,7 @@ namespace FluentGrid
             return output;
         }
 
-        private void HiearachyTextBlockStateChanged(int row, bool state)
+        private void HierarchyTextBlockStateChanged(int row, bool state)
         {
             // Detaches the size handler while row heights change, so each height change does not
             // raise OnBodySizeChanged. It is attached again at the end.
@@ -551,9 +551,9 @@ namespace FluentGrid
                 // again.
                 var maydby = new GridLength();
 
-                // GetHiearachyChilds is called with expandedonly true, so only children under
+                // GetHierarchyChildren is called with expandedonly true, so only children under
                 // parents that are currently expanded are restored.
-                foreach (KeyValuePair<int, object> node in this.GetHiearachyChilds(this._rowToListItem[row], true))
+                foreach (KeyValuePair<int, object> node in this.GetHierarchyChildren(this._rowToListItem[row], true))
                 {
                     this._body.RowDefinitions[node.Key].Height = maydby;
                 }
@@ -562,7 +562,7 @@ namespace FluentGrid
             {
                 var maydby = new GridLength(0);
 
-                foreach (KeyValuePair<int, object> node in this.GetHiearachyChilds(this._rowToListItem[row], true))
+                foreach (KeyValuePair<int, object> node in this.GetHierarchyChildren(this._rowToListItem[row], true))
                 {
                     this._body.RowDefinitions[node.Key].Height = maydby;
                 }
@@ -575,7 +575,7 @@ namespace FluentGrid
             this._body.SizeChanged += this.OnBodySizeChanged;
         }
 
-        private IEnumerable<KeyValuePair<int, object>> GetHiearachyChilds(object o, bool expandedonly)
+        private IEnumerable<KeyValuePair<int, object>> GetHierarchyChildren(object o, bool expandedonly)
         {
             int parentrow = -2;
 
@@ -590,7 +590,7 @@ namespace FluentGrid
                 .SkipWhile(i => i.Value != o).Skip(1).TakeWhile(i => !o.Equals(i.Value)))
             {
                 KeyValuePair<object, int> parent = subtree.FirstOrDefault(
-                    p => this._hieararchyequal(GetHierarchyTarget(p.Key), GetHieararchyValue(item.Value)));
+                    p => this._hierarchyequal(GetHierarchyTarget(p.Key), GetHierarchyValue(item.Value)));
                 if (parent.Key == null)
                     yield break;
                 parentrow = parent.Value;

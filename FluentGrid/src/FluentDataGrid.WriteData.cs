@@ -20,7 +20,7 @@ namespace FluentGrid
     public partial class FluentDataGrid : System.Windows.Controls.Grid
     {
         private void WriteData(FluentGridSource source, IDictionary<int, ColumnToProp> columnstoprop, IDictionary<int, DynamicHeader> globalheaders,
-            System.Type rowdatatype, System.Collections.IList data, int row, WriteMode mode, bool isleveled = false, bool hashieararchysubitems = false, int hieararchylevel = 0, string visualizehiearachyby = null)
+            System.Type rowdatatype, System.Collections.IList data, int row, WriteMode mode, bool isleveled = false, bool hashierarchysubitems = false, int hierarchylevel = 0, string visualizehierarchyby = null)
         {
             // Only Insert and Update are handled; any other mode throws.
             if (mode != WriteMode.Insert && mode != WriteMode.Update)
@@ -28,19 +28,19 @@ namespace FluentGrid
                 throw new NotSupportedException("Неподдерживаемый режим записи");
             }
 
-            bool ishieararchypart = !string.IsNullOrEmpty(source.HierarchyBy) && !string.IsNullOrEmpty(source.HierarchyTarget);
+            bool ishierarchypart = !string.IsNullOrEmpty(source.HierarchyBy) && !string.IsNullOrEmpty(source.HierarchyTarget);
             // A tree needs a column to hold the toggle button, so the visualization property is
             // required whenever hierarchy properties are set.
-            if (ishieararchypart && string.IsNullOrEmpty(visualizehiearachyby))
+            if (ishierarchypart && string.IsNullOrEmpty(visualizehierarchyby))
             {
                 throw new NotSupportedException("Следует добавить свойство визуализации дерева (VisualizeHieararchyBy). Свойство указывает на колонку, которая будет содержать кнопку-тоггл");
             }
 
-            // A hierarchical source is written by WriteHieararchyData, which calls back here with
+            // A hierarchical source is written by WriteHierarchyData, which calls back here with
             // isleveled set, one record at a time.
-            if (ishieararchypart && !isleveled)
+            if (ishierarchypart && !isleveled)
             {
-                WriteHieararchyData(source, columnstoprop, globalheaders, rowdatatype, data, row);
+                WriteHierarchyData(source, columnstoprop, globalheaders, rowdatatype, data, row);
                 return;
             }
 
@@ -133,23 +133,23 @@ namespace FluentGrid
 
                                 Control control;
                                 // The toggle button is placed only in the column named by
-                                // visualizehiearachyby, and only for records that have children.
-                                if (ishieararchypart && hashieararchysubitems && columnstoprop[statekey].PropertyName == visualizehiearachyby)
+                                // visualizehierarchyby, and only for records that have children.
+                                if (ishierarchypart && hashierarchysubitems && columnstoprop[statekey].PropertyName == visualizehierarchyby)
                                 {
-                                    control = AddHieararchyBlockElement(target, hieararchylevel, output,
+                                    control = AddHierarchyBlockElement(target, hierarchylevel, output,
                                         true, "Value", "ErrorMessage",
                                         false, _togllestates[staterow], statecol, staterow, 1, 1,
                                         stateheader.VerticalAlignment, stateheader.HorizontalAlignment, false, ColorLight);
                                 }
                                 else if (rules != null)
                                 {
-                                    control = AddFormattedTextBlockElement(target, ishieararchypart, hieararchylevel, true, output, hasvalidator, "Value", "ErrorMessage",
+                                    control = AddFormattedTextBlockElement(target, ishierarchypart, hierarchylevel, true, output, hasvalidator, "Value", "ErrorMessage",
                                         stateheader.Rotate, statecol, staterow, 1, 1,
                                         stateheader.VerticalAlignment, stateheader.HorizontalAlignment, rules);
                                 }
                                 else
                                 {
-                                    control = AddTextBlockElement(target, false, hieararchylevel, true, output, true, "Value", "ErrorMessage",
+                                    control = AddTextBlockElement(target, false, hierarchylevel, true, output, true, "Value", "ErrorMessage",
                                         false, statecol, staterow, 1, 1,
                                         stateheader.VerticalAlignment, stateheader.HorizontalAlignment, false, ColorLight);
                                 }
@@ -185,16 +185,16 @@ namespace FluentGrid
                         {
                             columnchange = () =>
                             {
-                                if (ishieararchypart && hashieararchysubitems && columnstoprop[statekey].PropertyName == visualizehiearachyby)
+                                if (ishierarchypart && hashierarchysubitems && columnstoprop[statekey].PropertyName == visualizehierarchyby)
                                 {
-                                    AddHieararchyBlockElement(target, hieararchylevel, stateitem,
+                                    AddHierarchyBlockElement(target, hierarchylevel, stateitem,
                                         false, columnstoprop[statekey].PropertyName, string.Empty,
                                         false, _togllestates[staterow], statecol, staterow, 1, 1,
                                         stateheader.VerticalAlignment, stateheader.HorizontalAlignment, false, ColorLight);
                                 }
                                 else
                                 {
-                                    AddTextBlockElement(target, ishieararchypart, hieararchylevel, true, model, false, statepropname, string.Empty,
+                                    AddTextBlockElement(target, ishierarchypart, hierarchylevel, true, model, false, statepropname, string.Empty,
                                         false, statecol, staterow, 1, 1,
                                         stateheader.VerticalAlignment, stateheader.HorizontalAlignment, false, ColorLight);
                                 }
@@ -209,16 +209,16 @@ namespace FluentGrid
             }
         }
 
-        private void WriteHieararchyData(FluentGridSource source, IDictionary<int, ColumnToProp> columnstoprop, IDictionary<int, DynamicHeader> globalheaders,
+        private void WriteHierarchyData(FluentGridSource source, IDictionary<int, ColumnToProp> columnstoprop, IDictionary<int, DynamicHeader> globalheaders,
             System.Type rowdatatype, System.Collections.IList data, int row)
         {
-            string hieararchyby = source.HierarchyBy;
-            string hieararchytarget = source.HierarchyTarget;
-            string visualizehieararchyby = source.VisualizeHieararchyBy;
+            string hierarchyby = source.HierarchyBy;
+            string hierarchytarget = source.HierarchyTarget;
+            string visualizehierarchyby = source.VisualizeHieararchyBy;
 
             // Writing starts from items whose parent link is null, so a non-empty list with no
             // such item cannot be laid out.
-            if (data.Count > 0 && !data.AsQueryable().Where(hieararchyby + " == null").Any()) throw new InvalidOperationException("Невозможно выполнить построение иерархических данных, не найден корневый элемент");
+            if (data.Count > 0 && !data.AsQueryable().Where(hierarchyby + " == null").Any()) throw new InvalidOperationException("Невозможно выполнить построение иерархических данных, не найден корневый элемент");
 
             Action<object, int> writelevel = null;
             writelevel = new Action<object, int>((filter, level) =>
@@ -230,18 +230,18 @@ namespace FluentGrid
                     // A null filter selects the root records, whose parent key is null; deeper
                     // levels select records whose parent key equals the parent's target value.
                     foreach (object item in filter != null ?
-                            data.AsQueryable().Where(hieararchyby + " == @0", filter)
-                          : data.AsQueryable().Where(hieararchyby + " == null"))
+                            data.AsQueryable().Where(hierarchyby + " == @0", filter)
+                          : data.AsQueryable().Where(hierarchyby + " == null"))
                     {
-                        var itemtarget = rowdatatype.GetProperty(hieararchytarget).GetValue(item, null);
+                        var itemtarget = rowdatatype.GetProperty(hierarchytarget).GetValue(item, null);
                         // Only the root filter may be null; a record with a null target could not
                         // be matched as a parent, so it is rejected.
                         if (itemtarget == null)
                             throw new InvalidOperationException(
                                 "Только начальный фильтр может принимать значение NULL");
 
-                        bool hashieararchysubitems = data.AsQueryable().Where(hieararchyby + " == @0", itemtarget).Any();
-                        if (hashieararchysubitems)
+                        bool hashierarchysubitems = data.AsQueryable().Where(hierarchyby + " == @0", itemtarget).Any();
+                        if (hashierarchysubitems)
                             _togllestates.Add(row, true);
 
                         templist.Clear();
@@ -254,7 +254,7 @@ namespace FluentGrid
                         ExecuteOnUI(new Action(() => 
                             {
                                 WriteData(source, columnstoprop, globalheaders, rowdatatype, templist, row,
-                                   WriteMode.Insert, true, hashieararchysubitems, level, visualizehieararchyby);                              
+                                   WriteMode.Insert, true, hashierarchysubitems, level, visualizehierarchyby);                              
 
                                 locker.Set();
                             }));
@@ -265,7 +265,7 @@ namespace FluentGrid
 
                         // Children are written depth-first, directly below their parent, so rows
                         // follow tree order.
-                        if (hashieararchysubitems)
+                        if (hashierarchysubitems)
                             writelevel.Invoke(itemtarget, level + 1);
                     }
                 });

@@ -53,9 +53,9 @@ namespace FluentGrid
             
             _validateafterbuild = ((FluentGridSource)source).ValidateAfterBuild;
 
-            _hieararchyby = null;
-            _hieararchytarget = null;
-            _visualizehieararchyby = null;
+            _hierarchyby = null;
+            _hierarchytarget = null;
+            _visualizehierarchyby = null;
 
             // Detach from the previous source before attaching to the new one; otherwise a rebuilt
             // grid would handle OnValidate once for every source it was ever given.
@@ -296,9 +296,9 @@ namespace FluentGrid
             _orderedbypropertyname = orderedbypropertyname;
             _orderedbydynamic = orderedbydynamic;
             _orderedby = orderedby;
-            _hieararchyby = ((FluentGridSource) source).HierarchyBy;
-            _hieararchytarget = ((FluentGridSource)source).HierarchyTarget;
-            _visualizehieararchyby = ((FluentGridSource) source).VisualizeHieararchyBy;
+            _hierarchyby = ((FluentGridSource) source).HierarchyBy;
+            _hierarchytarget = ((FluentGridSource)source).HierarchyTarget;
+            _visualizehierarchyby = ((FluentGridSource) source).VisualizeHieararchyBy;
             _triggers = ((FluentGridSource)source).Triggers;
 
             // Flat lists are written in one call starting at row 0. Hierarchical lists are written
@@ -310,7 +310,7 @@ namespace FluentGrid
             }
             else
             {
-                WriteHieararchyData((FluentGridSource)source, columnstoprop, globalheaders, type, data, 0);
+                WriteHierarchyData((FluentGridSource)source, columnstoprop, globalheaders, type, data, 0);
             }
 
 
@@ -328,20 +328,20 @@ namespace FluentGrid
 
         }
 
-        private void WriteHieararchyData(
+        private void WriteHierarchyData(
             FluentGridSource source,
             IDictionary<int, ColumnToProp> columnstoprop,
             IDictionary<int, DynamicHeader> globalheaders,
             Type rowdatatype,
             IList data,
             int startrow,
-            string hieararchyby,
-            string hieararchytarget,
-            string visualizehieararchyby)
+            string hierarchyby,
+            string hierarchytarget,
+            string visualizehierarchyby)
         {
             // Writing starts from items whose parent link is null, so a non-empty list with no
             // such item cannot be laid out. An empty list passes and writes nothing.
-            if (data.Count > 0 && !data.AsQueryable().Where(hieararchyby + " == null").Any()) throw new InvalidOperationException("Невозможно выполнить построение иерархических данных, не найден корневый элемент");
+            if (data.Count > 0 && !data.AsQueryable().Where(hierarchyby + " == null").Any()) throw new InvalidOperationException("Невозможно выполнить построение иерархических данных, не найден корневый элемент");
 
             int row = startrow;
 
@@ -351,21 +351,21 @@ namespace FluentGrid
                              {
                                  // Dynamic LINQ binds parentValue as parameter @0. At the first
                                  // call it is null, which matches the roots.
-                                 var childs =
-                                     data.AsQueryable().Where(hieararchyby + " == @0", parentValue);
-                                 foreach (var entry in childs)
+                                 var children =
+                                     data.AsQueryable().Where(hierarchyby + " == @0", parentValue);
+                                 foreach (var entry in children)
                                  {
                                      // Collects the items that point to this entry. A non-empty
                                      // result gives the entry a toggler instead of a plain label.
-                                     var childscompilled = source.Items.Cast<object>().Where(x => Equals(GetPropValue(x, hieararchyby), GetPropValue(entry, hieararchytarget))).ToList();
+                                     var compiledchildren = source.Items.Cast<object>().Where(x => Equals(GetPropValue(x, hierarchyby), GetPropValue(entry, hierarchytarget))).ToList();
 
                                      WriteData(source, columnstoprop, globalheaders, rowdatatype,
-                                                 new List<object> { entry }, row, WriteMode.Insert, true, childscompilled.Count > 0, level, visualizehieararchyby);
+                                                 new List<object> { entry }, row, WriteMode.Insert, true, compiledchildren.Count > 0, level, visualizehierarchyby);
                                      // Depth-first: each entry takes the next row and its whole
                                      // subtree follows at once. For example, root A with children
                                      // B and C, and B with child D, gives rows A, B, D, C.
                                      row++;
-                                     writelevel(GetPropValue(entry, hieararchytarget), level + 1);
+                                     writelevel(GetPropValue(entry, hierarchytarget), level + 1);
                                  }
                              };
 
