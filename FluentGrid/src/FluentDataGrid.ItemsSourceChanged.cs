@@ -20,7 +20,7 @@ namespace FluentGrid
 
         /// <summary>
         /// Handles change notifications from the bound list and mirrors them onto the rows of
-        /// _body. _rowToListItem maps a grid row index to its list item, _togllestates maps a row
+        /// _body. _rowToListItem maps a grid row index to its list item, _togglestates maps a row
         /// index to its expanded flag, and _summaryrowindex is the row of the summary line. Every
         /// branch below must shift all of these together, or rows, items and collapse states drift
         /// apart.
@@ -197,8 +197,8 @@ namespace FluentGrid
                     if (removeditem == null)
                         throw new InvalidOperationException("Не удалось найти элемент для удаления в коллекции _rowToListItem");
 
-                    if (_togllestates.ContainsKey(removeditem.Key))
-                        _togllestates.Remove(removeditem.Key);
+                    if (_togglestates.ContainsKey(removeditem.Key))
+                        _togglestates.Remove(removeditem.Key);
 
                     // Keys are visited in ascending order. Each value is copied one slot down,
                     // which leaves the last key duplicated; it is dropped further below.
@@ -222,10 +222,10 @@ namespace FluentGrid
 
                     // Toggle states at or after the removed row move down by one key. Keys are
                     // visited in ascending order, so each Add lands on a key that was just freed.
-                    foreach (var vallisten in _togllestates.Where(x => x.Key >= removeditem.Key).ToList())
+                    foreach (var shiftedstate in _togglestates.Where(x => x.Key >= removeditem.Key).ToList())
                     {
-                        _togllestates.Remove(vallisten.Key);
-                        _togllestates.Add(vallisten.Key - 1, vallisten.Value);
+                        _togglestates.Remove(shiftedstate.Key);
+                        _togglestates.Add(shiftedstate.Key - 1, shiftedstate.Value);
                     }
 
                     // Each row definition takes the height of the next one, so collapsed rows keep
@@ -322,9 +322,9 @@ namespace FluentGrid
 
                                 // Every control at or below the insert row moves down to make
                                 // room.
-                                foreach (var repoz in _body.Children.Where(x => (int)x.GetValue(Grid.RowProperty) >= fwditem.Key).ToList())
+                                foreach (var shiftedcontrol in _body.Children.Where(x => (int)x.GetValue(Grid.RowProperty) >= fwditem.Key).ToList())
                                 {
-                                    repoz.SetValue(Grid.RowProperty, (int)repoz.GetValue(Grid.RowProperty) + 1);
+                                    shiftedcontrol.SetValue(Grid.RowProperty, (int)shiftedcontrol.GetValue(Grid.RowProperty) + 1);
                                 }
                                 insertat = fwditem.Key;
                                 _rowToListItem[insertat] = newitem;
@@ -403,10 +403,10 @@ namespace FluentGrid
 
                                 // Toggle keys are shifted from the highest down, so no Add
                                 // collides with a key that has not moved yet.
-                                foreach (var togllestatekvp in _togllestates.OrderByDescending(x => x.Key).Where(x => x.Key >= insertat).ToList())
+                                foreach (var togglestatekvp in _togglestates.OrderByDescending(x => x.Key).Where(x => x.Key >= insertat).ToList())
                                 {
-                                    _togllestates.Remove(togllestatekvp.Key);
-                                    _togllestates.Add(togllestatekvp.Key + 1, togllestatekvp.Value);
+                                    _togglestates.Remove(togglestatekvp.Key);
+                                    _togglestates.Add(togglestatekvp.Key + 1, togglestatekvp.Value);
                                 }
 
 
@@ -428,11 +428,11 @@ namespace FluentGrid
 
                                 // A parent that is gaining its first child is recorded as
                                 // expanded if it has no state yet.
-                                if (!_togllestates.ContainsKey(parentrowtoitem.Key))
-                                    _togllestates.Add(parentrowtoitem.Key, true);
+                                if (!_togglestates.ContainsKey(parentrowtoitem.Key))
+                                    _togglestates.Add(parentrowtoitem.Key, true);
                                 // The new child row starts visible only when its parent is
                                 // expanded.
-                                _body.RowDefinitions[stateinsertat].Height = _togllestates[parentrowtoitem.Key] ? new GridLength() : new GridLength(0.0);
+                                _body.RowDefinitions[stateinsertat].Height = _togglestates[parentrowtoitem.Key] ? new GridLength() : new GridLength(0.0);
                                 // The parent row is redrawn as collapsible, since it now has a
                                 // child, and reselected if it was selected.
                                 foreach (var removecontrol in _body.Children.Where(x => (int)x.GetValue(Grid.RowProperty) == parentrowtoitem.Key).ToList())
@@ -512,11 +512,11 @@ namespace FluentGrid
                                     }
 
                                     foreach (
-                                        var repoz in
+                                        var shiftedcontrol in
                                             _body.Children.Where(
                                                 x => (int) x.GetValue(Grid.RowProperty) >= fwditem.Key).ToList())
                                     {
-                                        repoz.SetValue(Grid.RowProperty, (int) repoz.GetValue(Grid.RowProperty) + 1);
+                                        shiftedcontrol.SetValue(Grid.RowProperty, (int) shiftedcontrol.GetValue(Grid.RowProperty) + 1);
                                     }
                                     insertat = fwditem.Key;
 
@@ -529,10 +529,10 @@ namespace FluentGrid
                                     }
 
                                     //отдельный план перебора статесов
-                                    foreach (var row in _togllestates.Where(x => x.Key >= insertat).OrderByDescending(x => x.Key).ToList())
+                                    foreach (var row in _togglestates.Where(x => x.Key >= insertat).OrderByDescending(x => x.Key).ToList())
                                     {
-                                        _togllestates.Remove(row.Key);
-                                        _togllestates.Add(row.Key + 1, row.Value);
+                                        _togglestates.Remove(row.Key);
+                                        _togglestates.Add(row.Key + 1, row.Value);
                                     }
 
                                     _rowToListItem[insertat] = newitem;
@@ -577,11 +577,11 @@ namespace FluentGrid
                                     }
 
                                     foreach (
-                                        var repoz in
+                                        var shiftedcontrol in
                                             _body.Children.Where(
                                                 x => (int) x.GetValue(Grid.RowProperty) >= fwditem.Key).ToList())
                                     {
-                                        repoz.SetValue(Grid.RowProperty, (int) repoz.GetValue(Grid.RowProperty) + 1);
+                                        shiftedcontrol.SetValue(Grid.RowProperty, (int) shiftedcontrol.GetValue(Grid.RowProperty) + 1);
                                     }
                                     insertat = fwditem.Key;
 
@@ -594,10 +594,10 @@ namespace FluentGrid
                                     _rowToListItem[insertat] = newitem;
 
                                     //перебор статесов
-                                    foreach (var row in _togllestates.Where(x => x.Key >= insertat).OrderByDescending(x => x.Key).ToList())
+                                    foreach (var row in _togglestates.Where(x => x.Key >= insertat).OrderByDescending(x => x.Key).ToList())
                                     {
-                                        _togllestates.Remove(row.Key);
-                                        _togllestates.Add(row.Key + 1, row.Value);
+                                        _togglestates.Remove(row.Key);
+                                        _togglestates.Add(row.Key + 1, row.Value);
                                     }
 
                                     var parentrowtoitem =
@@ -611,9 +611,9 @@ namespace FluentGrid
 
                                     // A parent that is gaining its first child is recorded as
                                     // expanded if it has no state yet.
-                                    if (!_togllestates.ContainsKey(parentrowtoitem.Key))
-                                        _togllestates.Add(parentrowtoitem.Key, true);
-                                    _body.RowDefinitions[maxkey].Height = _togllestates[parentrowtoitem.Key] ? new GridLength() : new GridLength(0.0);
+                                    if (!_togglestates.ContainsKey(parentrowtoitem.Key))
+                                        _togglestates.Add(parentrowtoitem.Key, true);
+                                    _body.RowDefinitions[maxkey].Height = _togglestates[parentrowtoitem.Key] ? new GridLength() : new GridLength(0.0);
                                 }
                                 else //вставка после дочерних записей родительского элемента
                                 {
@@ -636,11 +636,11 @@ namespace FluentGrid
                                     }
 
                                     foreach (
-                                        var repoz in
+                                        var shiftedcontrol in
                                             _body.Children.Where(
                                                 x => (int) x.GetValue(Grid.RowProperty) >= index + 1).ToList())
                                     {
-                                        repoz.SetValue(Grid.RowProperty, (int) repoz.GetValue(Grid.RowProperty) + 1);
+                                        shiftedcontrol.SetValue(Grid.RowProperty, (int) shiftedcontrol.GetValue(Grid.RowProperty) + 1);
                                     }
                                     insertat = index + 1;
 
@@ -658,21 +658,21 @@ namespace FluentGrid
 
                                     // A parent that is gaining its first child is recorded as
                                     // expanded if it has no state yet.
-                                    if (!_togllestates.ContainsKey(parentrowtoitem.Key))
-                                        _togllestates.Add(parentrowtoitem.Key, true);
+                                    if (!_togglestates.ContainsKey(parentrowtoitem.Key))
+                                        _togglestates.Add(parentrowtoitem.Key, true);
 
 
-                                    _body.RowDefinitions[maxkey].Height = _togllestates[parentrowtoitem.Key] ? new GridLength() : new GridLength(0.0);
+                                    _body.RowDefinitions[maxkey].Height = _togglestates[parentrowtoitem.Key] ? new GridLength() : new GridLength(0.0);
 
 
                                     //перебор статесов
                                     foreach (
                                         var row in
-                                            _togllestates.Where(x => x.Key >= stateinsertat).OrderByDescending(x => x.Key).
+                                            _togglestates.Where(x => x.Key >= stateinsertat).OrderByDescending(x => x.Key).
                                                 ToList())
                                     {
-                                        _togllestates.Remove(row.Key);
-                                        _togllestates.Add(row.Key + 1, row.Value);
+                                        _togglestates.Remove(row.Key);
+                                        _togglestates.Add(row.Key + 1, row.Value);
                                     }
 
 

@@ -44,7 +44,7 @@ namespace FluentGrid {
 		private FluentGridSource _source;
 		// Data rows by their row index in _body, enumerated in row order.
 		private readonly SortedDictionary<int, object> _rowToListItem = new SortedDictionary<int, object>();
-		private readonly Dictionary<int, bool> _togllestates = new Dictionary<int, bool>();
+		private readonly Dictionary<int, bool> _togglestates = new Dictionary<int, bool>();
 		private readonly Dictionary<int, List<FluentGridSummaryItem>> _summarydata = new Dictionary<int, List<FluentGridSummaryItem>>();
 		private readonly Dictionary<int, List<DynamicHeaderCollection>> _validatedsummaries = new Dictionary<int, List<DynamicHeaderCollection>>();
 		private IDictionary<int, IDictionary<DynamicHeaderCollection, Func<IDictionary<DynamicHeader, IEnumerable>, object>>> _summaries;
@@ -56,7 +56,7 @@ namespace FluentGrid {
 		private IList _data;
 		private Type _rowdatatype;
 		private int _summaryrowindex;
-		private bool _summaryRowAlreadyWrited;
+		private bool _summaryRowAlreadyWritten;
 		private string _orderedbypropertyname;
 		private bool _orderedbydynamic;
 		private DynamicHeader _orderedby;

@@ -29,17 +29,17 @@ namespace FluentGrid
 
         private void HandleValidateEvent()
         {
-            foreach (int statevkey in this._validators.Keys)
+            foreach (int level in this._validators.Keys)
             {
                 // Runs only the validators whose header collection was not validated yet. Each one
                 // is recorded as validated after it runs, so calling this again does not repeat
                 // the work.
-                foreach (DynamicHeaderCollection stateheadercollection in this._validators[statevkey].Keys.Where(
-                             x => !this._validatedsummaries[statevkey].Any(y => y == x)))
+                foreach (DynamicHeaderCollection stateheadercollection in this._validators[level].Keys.Where(
+                             x => !this._validatedsummaries[level].Any(y => y == x)))
                 {
                     // The summary is keyed by its leftmost column. For headers at columns 4, 5 and
                     // 6 the summary item is the one with Column 4.
-                    int earlystcolumn =
+                    int earliestcolumn =
                         this._globalheaders.Where(
                             x => stateheadercollection.Any(v => v == x.Value))
                                           .Min(x => x.Key);
@@ -47,15 +47,15 @@ namespace FluentGrid
                     // Single throws if no summary item, or more than one, sits at that column for
                     // this state.
                     FluentGridSummaryItem targetstate =
-                        this._summarydata[statevkey].Single(x => x.Column == earlystcolumn);
+                        this._summarydata[level].Single(x => x.Column == earliestcolumn);
 
-                    string erroredit = this._validators[statevkey][stateheadercollection].Invoke(targetstate.Value);
+                    string erroredit = this._validators[level][stateheadercollection].Invoke(targetstate.Value);
                     targetstate.ErrorMessage = erroredit;
 
                     VisualStateManager.GoToState(
                         targetstate.TargetControl, string.IsNullOrEmpty(erroredit) ? "Valid" : "Invalid", false);
 
-                    this._validatedsummaries[statevkey].Add(stateheadercollection);
+                    this._validatedsummaries[level].Add(stateheadercollection);
                 }
 
                 // Reports validity over the summaries of every state, so an error of any state
@@ -71,22 +71,22 @@ namespace FluentGrid
 
         private void BuildSummary(DynamicHeader headerfilter = null)
         {
-            IList<DynamicHeader> locacalredadywritedheaders = new List<DynamicHeader>();
+            IList<DynamicHeader> localalreadywrittenheaders = new List<DynamicHeader>();
 
             // preform calcStates and validaton processes
-            if (this._summaryRowAlreadyWrited == false)
+            if (this._summaryRowAlreadyWritten == false)
             {
-                foreach (int statevkey in this._summaries.Keys)
+                foreach (int level in this._summaries.Keys)
                 {
                     List<int> filledcolumns = new List<int>();
 
                     // Dictionary.Add throws on a duplicate key, so this branch must run only once.
-                    // That is why _summaryRowAlreadyWrited is set at the end.
-                    this._summarydata.Add(statevkey, new List<FluentGridSummaryItem>());
+                    // That is why _summaryRowAlreadyWritten is set at the end.
+                    this._summarydata.Add(level, new List<FluentGridSummaryItem>());
 
-                    this._validatedsummaries.Add(statevkey, new List<DynamicHeaderCollection>());
+                    this._validatedsummaries.Add(level, new List<DynamicHeaderCollection>());
 
-                    foreach (DynamicHeaderCollection localheaders in this._summaries[statevkey].Keys)
+                    foreach (DynamicHeaderCollection localheaders in this._summaries[level].Keys)
                     {
                         // Single requires each header to appear exactly once in _globalheaders. A
                         // missing or repeated header throws here.
@@ -97,8 +97,8 @@ namespace FluentGrid
                         IEnumerable<DynamicHeader> headers = localheaders;
 
                         // check there any state relations that need to be calcStated 
-                        if (this._triggers.ContainsKey(statevkey) && this._triggers[statevkey].ContainsKey(localheaders))
-                            headers = this._triggers[statevkey][localheaders];
+                        if (this._triggers.ContainsKey(level) && this._triggers[level].ContainsKey(localheaders))
+                            headers = this._triggers[level][localheaders];
 
                         IDictionary<DynamicHeader, IEnumerable> localdata = new Dictionary<DynamicHeader, IEnumerable>();
 
@@ -116,9 +116,9 @@ namespace FluentGrid
                             // pass. A header shared by several summaries or triggers would
                             // otherwise subscribe the same items more than once, and each change
                             // would rebuild several times.
-                            bool attachevents = !locacalredadywritedheaders.Contains(header.Value);
+                            bool attachevents = !localalreadywrittenheaders.Contains(header.Value);
 
-                            locacalredadywritedheaders.Add(header.Value);
+                            localalreadywrittenheaders.Add(header.Value);
 
                             if (this._columnstoprop[header.Key].IsOneToMany)
                             {
@@ -185,7 +185,7 @@ namespace FluentGrid
                         // queued UI work calls Set.
                         var evt = new AutoResetEvent(false);
 
-                        ExecuteOnUI(() => { result = this._summaries[statevkey][localheaders].Invoke(localdata); evt.Set(); });
+                        ExecuteOnUI(() => { result = this._summaries[level][localheaders].Invoke(localdata); evt.Set(); });
 
                         // Blocks this thread until the summary delegate has run on the UI thread
                         // and set result. If BuildSummary is itself running on the UI thread and
@@ -197,37 +197,37 @@ namespace FluentGrid
                             new FluentGridSummaryItem(result, columns.Min(), columns.Count
                                                       , this._globalheaders[columns.Min()].HorizontalAlignment, VerticalAlignment.Center);
 
-                        if (this._validators.ContainsKey(statevkey) &&
-                            this._validators[statevkey].Any(z => localheaders == z.Key))
+                        if (this._validators.ContainsKey(level) &&
+                            this._validators[level].Any(z => localheaders == z.Key))
                         {
                             // When validation after build is turned off, the summary is left out
                             // of _validatedsummaries so that HandleValidateEvent validates it
                             // later.
                             if (this._validateafterbuild)
                             {
-                                string erroredit = this._validators[statevkey][localheaders].Invoke(result);
+                                string erroredit = this._validators[level][localheaders].Invoke(result);
                                 state.ErrorMessage = erroredit;
 
-                                this._validatedsummaries[statevkey].Add(localheaders);
+                                this._validatedsummaries[level].Add(localheaders);
                             }
                         }
 
 
-                        this._summarydata[statevkey].Add(state);
+                        this._summarydata[level].Add(state);
                     }
 
                     // The state cell is placed using the rightmost column filled by this state's
                     // summaries. Max throws if the state has no summaries.
-                    ExecuteOnUI(() => AddStateTextBlockElement(statevkey, filledcolumns.Max()));
+                    ExecuteOnUI(() => AddStateTextBlockElement(level, filledcolumns.Max()));
 
-                    ExecuteOnUI(() => AddEditStateTextBlockElement(statevkey));
+                    ExecuteOnUI(() => AddEditStateTextBlockElement(level));
                 }
 
-                this._summaryRowAlreadyWrited = true;
+                this._summaryRowAlreadyWritten = true;
             }
             else
             {
-                foreach (int statevkey in this._summaries.Keys)
+                foreach (int level in this._summaries.Keys)
                 {
                     IList<DynamicHeaderCollection> summaries;
 
@@ -235,21 +235,21 @@ namespace FluentGrid
                     // recalculated, together with any summary whose triggers match.
                     if (headerfilter != null)
                     {
-                        //Check if current statevkey has any header collections that matches header that passed 
+                        //Check if current level has any header collections that matches header that passed 
                         // (for example only Month in Month, Day section)
                         IList<DynamicHeaderCollection> validcalcs =
-                            this._summaries[statevkey].Keys.Where(
+                            this._summaries[level].Keys.Where(
                                 x => x.Exists(v => headerfilter.Equals(v))).ToList();
 
                         // if it's true, we checking again if has state trigger and add it to state
                         // that should be calculated based on this filter
-                        if (this._triggers.ContainsKey(statevkey))
+                        if (this._triggers.ContainsKey(level))
                         {
                             // Distinct keeps a collection that is already in validcalcs from being
                             // recalculated twice.
                             validcalcs =
                                 validcalcs.Concat(
-                                    this._triggers[statevkey].Where(x => x.Value
+                                    this._triggers[level].Where(x => x.Value
                                                                             .Exists(v => headerfilter.Equals(v)))
                                                             .Select(x => x.Key)).Distinct().ToList();
                         }
@@ -257,7 +257,7 @@ namespace FluentGrid
                         summaries = validcalcs.ToList();
                     }
                     else
-                        summaries = this._summaries[statevkey].Keys.ToList();
+                        summaries = this._summaries[level].Keys.ToList();
 
                     foreach (DynamicHeaderCollection localheaders in summaries)
                     {
@@ -269,8 +269,8 @@ namespace FluentGrid
 
                         IEnumerable<DynamicHeader> headers = localheaders;
 
-                        if (this._triggers.ContainsKey(statevkey) && this._triggers[statevkey].ContainsKey(localheaders))
-                            headers = this._triggers[statevkey][localheaders];
+                        if (this._triggers.ContainsKey(level) && this._triggers[level].ContainsKey(localheaders))
+                            headers = this._triggers[level][localheaders];
 
                         foreach (DynamicHeader headersample in headers)
                         {
@@ -307,16 +307,16 @@ namespace FluentGrid
                         }
 
                         FluentGridSummaryItem targetState =
-                            this._summarydata[statevkey].Single(x => x.Column.Equals(localcolumns.Min()));
+                            this._summarydata[level].Single(x => x.Column.Equals(localcolumns.Min()));
 
                         // Unlike the first pass, this call runs on the current thread without
                         // ExecuteOnUI.
-                        object result = this._summaries[statevkey][localheaders].Invoke(localdata);
+                        object result = this._summaries[level][localheaders].Invoke(localdata);
 
-                        if (this._validators.ContainsKey(statevkey) &&
-                            this._validators[statevkey].Any(z => localheaders == z.Key))
+                        if (this._validators.ContainsKey(level) &&
+                            this._validators[level].Any(z => localheaders == z.Key))
                         {
-                            string erroredit = this._validators[statevkey][localheaders].Invoke(result);
+                            string erroredit = this._validators[level][localheaders].Invoke(result);
 
                             targetState.Value = result;
                             targetState.ErrorMessage = erroredit;
@@ -326,9 +326,9 @@ namespace FluentGrid
 
                             // Records the collection only once, even though validation reruns on
                             // every recalculation.
-                            if (!this._validatedsummaries[statevkey].Any(
+                            if (!this._validatedsummaries[level].Any(
                                     x => x == localheaders))
-                                this._validatedsummaries[statevkey].Add(localheaders);
+                                this._validatedsummaries[level].Add(localheaders);
                         }
                         else
                         {
@@ -543,28 +543,28 @@ namespace FluentGrid
             // raise OnBodySizeChanged. It is attached again at the end.
             this._body.SizeChanged -= this.OnBodySizeChanged;
 
-            this._togllestates[row] = state;
+            this._togglestates[row] = state;
 
             if (state) // if true, switch to expanded state
             {
                 // A default GridLength is Auto, so the expanded child rows size to their content
                 // again.
-                var maydby = new GridLength();
+                var height = new GridLength();
 
                 // GetHierarchyChildren is called with expandedonly true, so only children under
                 // parents that are currently expanded are restored.
                 foreach (KeyValuePair<int, object> node in this.GetHierarchyChildren(this._rowToListItem[row], true))
                 {
-                    this._body.RowDefinitions[node.Key].Height = maydby;
+                    this._body.RowDefinitions[node.Key].Height = height;
                 }
             }
             else // switch to collapsed state
             {
-                var maydby = new GridLength(0);
+                var height = new GridLength(0);
 
                 foreach (KeyValuePair<int, object> node in this.GetHierarchyChildren(this._rowToListItem[row], true))
                 {
-                    this._body.RowDefinitions[node.Key].Height = maydby;
+                    this._body.RowDefinitions[node.Key].Height = height;
                 }
 
                 // Selection moves to the parent after collapsing, since the selected row may now
@@ -600,7 +600,7 @@ namespace FluentGrid
                 {
                     // o's own state is left out: a collapse hides, and an expand shows, the rows
                     // under o whose other ancestors are expanded.
-                    if (shown.Contains(parent.Key) && (parentrow == -2 || this._togllestates[parentrow]))
+                    if (shown.Contains(parent.Key) && (parentrow == -2 || this._togglestates[parentrow]))
                     {
                         shown.Add(item.Value);
                         yield return item;

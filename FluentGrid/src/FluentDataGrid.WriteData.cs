@@ -138,7 +138,7 @@ namespace FluentGrid
                                 {
                                     control = AddHierarchyBlockElement(target, hierarchylevel, output,
                                         true, "Value", "ErrorMessage",
-                                        false, _togllestates[staterow], statecol, staterow, 1, 1,
+                                        false, _togglestates[staterow], statecol, staterow, 1, 1,
                                         stateheader.VerticalAlignment, stateheader.HorizontalAlignment, false, ColorLight);
                                 }
                                 else if (rules != null)
@@ -189,7 +189,7 @@ namespace FluentGrid
                                 {
                                     AddHierarchyBlockElement(target, hierarchylevel, stateitem,
                                         false, columnstoprop[statekey].PropertyName, string.Empty,
-                                        false, _togllestates[staterow], statecol, staterow, 1, 1,
+                                        false, _togglestates[staterow], statecol, staterow, 1, 1,
                                         stateheader.VerticalAlignment, stateheader.HorizontalAlignment, false, ColorLight);
                                 }
                                 else
@@ -242,7 +242,7 @@ namespace FluentGrid
 
                         bool hashierarchysubitems = data.AsQueryable().Where(hierarchyby + " == @0", itemtarget).Any();
                         if (hashierarchysubitems)
-                            _togllestates.Add(row, true);
+                            _togglestates.Add(row, true);
 
                         templist.Clear();
                         templist.Add(item);

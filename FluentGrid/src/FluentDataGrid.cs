@@ -44,12 +44,12 @@ namespace FluentGrid
 
             // Every per-build cache is reset so that rows, summaries and toggle states from an
             // earlier Build do not mix with the new layout.
-            _summaryRowAlreadyWrited = false;
+            _summaryRowAlreadyWritten = false;
             _rowToListItem.Clear();
             _summarydata.Clear();
             _validatedsummaries.Clear();
             _formatteditems.Clear();
-            _togllestates.Clear();
+            _togglestates.Clear();
             
             _validateafterbuild = ((FluentGridSource)source).ValidateAfterBuild;
 
@@ -111,11 +111,11 @@ namespace FluentGrid
                 type.GetInterfaces().All(x => x != typeof (INotifyPropertyChanged))) throw new InvalidOperationException("При использовании возможностей форматирования, элементы (строки) грида должны имплементировать интерфейс System.ComponentModel.INotifyPropertyChanged");
 
             Type columnContentType = null;
-            Type t = null;
+            Type targetType = null;
             if (!string.IsNullOrEmpty(((FluentGridSource)source).HierarchyBy))
             {
                 columnContentType = type.GetProperty(((FluentGridSource)source).HierarchyBy).PropertyType;
-                t = type.GetProperty(((FluentGridSource)source).HierarchyTarget).PropertyType;
+                targetType = type.GetProperty(((FluentGridSource)source).HierarchyTarget).PropertyType;
 
                 // Nullable<> is unwrapped so that a root can be marked by null. A plain value-type
                 // parent property can never be null, so no root could be found and it is refused.
@@ -125,12 +125,12 @@ namespace FluentGrid
                 else if (columnContentType.IsValueType)
                     throw new InvalidOperationException("Недопустимый тип свойства HierarchyBy для построения иерархии (невозможно определить корневой элемент)");
 
-                if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof (Nullable<>))
-                    t = Nullable.GetUnderlyingType(t);
+                if (targetType.IsGenericType && targetType.GetGenericTypeDefinition() == typeof (Nullable<>))
+                    targetType = Nullable.GetUnderlyingType(targetType);
 
                 // After unwrapping, both sides must match exactly. For example, int? with int
                 // passes, but int with long throws.
-                if (t != columnContentType)
+                if (targetType != columnContentType)
                     throw new InvalidOperationException("Свойства HiearachyTarget и HieararchyBy должны иметь один и тот же тип данных (без учета Nullable<>)");
 
                 // Only value types and string are accepted as hierarchy keys.
@@ -161,11 +161,11 @@ namespace FluentGrid
             #region Выявление иерархии заголовков
 
             Dictionary<int, IDictionary<DynamicHeader, IEnumerable<DynamicHeader>>> leveledSuperHeaders = new Dictionary<int, IDictionary<DynamicHeader, IEnumerable<DynamicHeader>>>();
-            Action<IEnumerable<DynamicHeader>, int> subheadercreater = null;
+            Action<IEnumerable<DynamicHeader>, int> subheadercreator = null;
             // Walks the header tree recursively, recording each header that has subheaders under
             // its depth: level 0 holds the top headers, level 1 their children, and so on. A level
             // where no header has subheaders stops the descent.
-            subheadercreater = (heads, level) =>
+            subheadercreator = (heads, level) =>
                                    {
                                        if (heads.All(x => x.SubHeaders.Count == 0)) return;
                                        foreach (var dynamicHeader in heads)
@@ -173,10 +173,10 @@ namespace FluentGrid
                                            var local = dynamicHeader;
                                            if (!leveledSuperHeaders.ContainsKey(level)) leveledSuperHeaders.Add(level, new Dictionary<DynamicHeader, IEnumerable<DynamicHeader>>());
                                            leveledSuperHeaders[level].Add(local, local.SubHeaders);
-                                           subheadercreater(local.SubHeaders, level + 1);
+                                           subheadercreator(local.SubHeaders, level + 1);
                                        }
                                    };
-            subheadercreater(globalheaders.Values, 0);
+            subheadercreator(globalheaders.Values, 0);
 
             // Only leaf headers may be hidden, because a hidden super header would leave its
             // visible subcolumns without a parent cell.

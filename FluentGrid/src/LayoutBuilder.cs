@@ -50,7 +50,7 @@ namespace FluentGrid {
 
             buildColumns();
             locker.WaitOne();
-            subheadercreater(globalheaders.Values, 0);
+            subheadercreator(globalheaders.Values, 0);
             if (leveledSuperHeaders.Any()) unioner(0, leveledSuperHeaders[0].Keys);
             mergeHeaders();
             locker.WaitOne();
@@ -218,13 +218,13 @@ namespace FluentGrid {
         /// This walks HeaderGroup parents upward and stores each level's groups together with their
         /// child headers. Recursion stops when no header at the current level has a group.
         /// </summary>
-        private void subheadercreater(IEnumerable<DynamicHeader> headers, int level) {
+        private void subheadercreator(IEnumerable<DynamicHeader> headers, int level) {
             if (headers.Any(x => x.HeaderGroup != null)) {
                 HashSet<DynamicHeader> uniqueGroup = new HashSet<DynamicHeader>();
                 foreach (var dynamicHeader in headers) if (dynamicHeader.HeaderGroup != null) uniqueGroup.Add(dynamicHeader.HeaderGroup);
                 var superheaders = uniqueGroup.ToDictionary(x => x, x => headers.Where(g => g.HeaderGroup != null && g.HeaderGroup.Equals(x)));
                 leveledSuperHeaders.Add(level, superheaders);
-                subheadercreater(superheaders.Keys, level + 1);
+                subheadercreator(superheaders.Keys, level + 1);
             }
         }
 
@@ -237,12 +237,12 @@ namespace FluentGrid {
                 var tobuild = new List<HeaderBuilderHelper>();
                 foreach (var dynamicHeader in headersToUnion) {
                     var positions = globalheaders.Where(x => dynamicHeader.Equals(x.Value.HeaderGroup)).Select(x => x.Key);
-                    // The variable names are crossed, but the helper ends up with MinPos as the
+                    // The helper ends up with MinPos as the
                     // smallest column index of the header and MaxPos as the largest. For positions
                     // 3, 4 and 7, MinPos is 3 and MaxPos is 7.
-                    var maxPos = positions.Min();
-                    var minPos = positions.Max();
-                    tobuild.Add(new HeaderBuilderHelper() { MaxPos = minPos, MinPos = maxPos, HeaderRef = dynamicHeader });
+                    var minColumn = positions.Min();
+                    var maxColumn = positions.Max();
+                    tobuild.Add(new HeaderBuilderHelper() { MaxPos = maxColumn, MinPos = minColumn, HeaderRef = dynamicHeader });
                 }
                 // sorting
                 var currentheader = tobuild.OrderBy(x => x.MinPos).First();
@@ -259,21 +259,21 @@ namespace FluentGrid {
                         // ends at 4 and the next starts at 5, nothing is moved.
                         if (currentheader.MaxPos + 1 != nextheader.MinPos) {
                             //не совпадают, необходимо провести сортирову, чтобы колонки были рядом
-                            var setp = currentheader.MaxPos + 1;
+                            var step = currentheader.MaxPos + 1;
                             // This is the gap between the two headers. If the current header ends
-                            // at 4 and the next starts at 8, setp is 5 and count is 3, so the
+                            // at 4 and the next starts at 8, step is 5 and count is 3, so the
                             // swaps run 5 with 8, 6 with 9 and so on, one per column of the next header.
                             var count = nextheader.MinPos - currentheader.MaxPos - 1;
-                            for (int i = 0; i < nextheader.MaxPos - nextheader.MinPos + 1; i++, setp++) {
+                            for (int i = 0; i < nextheader.MaxPos - nextheader.MinPos + 1; i++, step++) {
                                 // Both dictionaries are keyed by column index and must be swapped
                                 // together. Otherwise a column would show one header but read
                                 // another property.
-                                var temp = globalheaders[setp];
-                                globalheaders[setp] = globalheaders[setp + count];
-                                globalheaders[setp + count] = temp;
-                                var temp2 = columnstoprop[setp];
-                                columnstoprop[setp] = columnstoprop[setp + count];
-                                columnstoprop[setp + count] = temp2;
+                                var temp = globalheaders[step];
+                                globalheaders[step] = globalheaders[step + count];
+                                globalheaders[step + count] = temp;
+                                var temp2 = columnstoprop[step];
+                                columnstoprop[step] = columnstoprop[step + count];
+                                columnstoprop[step + count] = temp2;
                             }
                         }
                         currentheader = nextheader;
