@@ -172,9 +172,9 @@ namespace FluentGrid.Sample.Functionality
                     SelectedRow.Max
                     );
 
-                var editРowWindow = new EditRowWindow { DataContext = editedRow };
-                editРowWindow.Closed += OnEditCompleted;
-                editРowWindow.Show();
+                var editRowWindow = new EditRowWindow { DataContext = editedRow };
+                editRowWindow.Closed += OnEditCompleted;
+                editRowWindow.Show();
             }
         }
 
@@ -183,13 +183,13 @@ namespace FluentGrid.Sample.Functionality
         /// </summary>
         private void OnEditCompleted(object sender, EventArgs e)
         {
-            var editРowWindow = (EditRowWindow) sender;
-            var editedRow = (HierarchyRow) editРowWindow.DataContext;
+            var editRowWindow = (EditRowWindow) sender;
+            var editedRow = (HierarchyRow) editRowWindow.DataContext;
             // Unhooked so the closed window is not kept alive by this handler.
-            editРowWindow.Closed -= OnEditCompleted;
+            editRowWindow.Closed -= OnEditCompleted;
 
             // A null result (window closed without a button) is treated like Cancel.
-            if (editРowWindow.DialogResult != null && editРowWindow.DialogResult.Value)
+            if (editRowWindow.DialogResult != null && editRowWindow.DialogResult.Value)
             {
                 // Only Max, Min and Name are copied back; Id and ParentId stay as they were,
                 // keeping the row's place in the tree.

@@ -56,12 +56,12 @@ namespace FluentGrid.Sample.Functionality
                 .AddCellValidator(new DynamicHeader{Name = "Min", HeaderGroup = new OverallSalaryHeaderGroup()}, (row, value) =>
                     {
                         var salaryRow = (SimpleRow)row;
-                        var db = (double) value;
+                        var realValue = (double) value;
                         // The ordering check runs before the range check, so a value failing both
                         // reports only the ordering message.
-                        if(db > salaryRow.Max)
+                        if(realValue > salaryRow.Max)
                             return "Minimum cannot be higher than maximum!";
-                        if (db < 5000)
+                        if (realValue < 5000)
                             return "Minimum cannot be lower than $5000";
                         // A null result means the value is accepted.
                         return null;
@@ -69,10 +69,10 @@ namespace FluentGrid.Sample.Functionality
                 .AddCellValidator(new DynamicHeader{Name = "Max", HeaderGroup= new OverallSalaryHeaderGroup()}, (row, value) =>
                     {
                         var salaryRow = (SimpleRow)row;
-                        var db = (double)value;
-                        if(db < salaryRow.Min)
+                        var realValue = (double)value;
+                        if(realValue < salaryRow.Min)
                             return "Maximum cannot be lower than minimum!";
-                        if(db > 500000)
+                        if(realValue > 500000)
                             return "Maximum cannot be heigher than $500000";
                         return null;
                     });
@@ -106,21 +106,21 @@ namespace FluentGrid.Sample.Functionality
             {
                 // Edits go to a copy so the grid row stays unchanged if the dialog is cancelled.
                 var row = new SimpleRow(SelectedRow.Guid, SelectedRow.Name, SelectedRow.Min, SelectedRow.Max);
-                var salaryRow = new EditRowWindow {DataContext = row};
-                salaryRow.Closed += OnEditCompleted;
-                salaryRow.Show();
+                var editRowWindow = new EditRowWindow {DataContext = row};
+                editRowWindow.Closed += OnEditCompleted;
+                editRowWindow.Show();
             }
         }
 
         private void OnEditCompleted(object sender, EventArgs e)
         {
-            var salaryRow = (EditRowWindow) sender;
-            var row = (SimpleRow) salaryRow.DataContext;
+            var editRowWindow = (EditRowWindow) sender;
+            var row = (SimpleRow) editRowWindow.DataContext;
             // The handler is detached so the closed window does not stay referenced by this view
             // model.
-            salaryRow.Closed -= OnEditCompleted;
+            editRowWindow.Closed -= OnEditCompleted;
             // A null DialogResult is treated as cancel.
-            if (salaryRow.DialogResult ?? false)
+            if (editRowWindow.DialogResult ?? false)
             {
                 // Values are copied back onto the row that is selected at close time, not
                 // necessarily the row the dialog was opened for; if the selection was cleared
