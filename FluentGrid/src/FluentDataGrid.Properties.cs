@@ -10,14 +10,10 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Interactivity;
 using System.Windows.Media;
-using FluentGrid.Converters;
 using FluentGrid.Controls;
 using FluentGrid.Interfaces;
 using Binding = System.Windows.Data.Binding;
 using Grid = System.Windows.Controls.Grid;
-
-namespace FluentGrid.Converters {
-}
 
 namespace FluentGrid {
 	public partial class FluentDataGrid : Grid {

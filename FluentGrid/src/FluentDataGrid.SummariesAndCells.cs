@@ -12,14 +12,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 
-using FluentGrid.Contollers;
 using System.Windows.Controls.Primitives;
 using FluentGrid.Interfaces;
 using FluentGrid.Controls;
-
-namespace FluentGrid.Contollers
-{
-}
 
 namespace FluentGrid
 {
