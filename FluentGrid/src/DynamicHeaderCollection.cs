@@ -25,8 +25,7 @@ namespace FluentGrid {
         public override int GetHashCode() {
             // Sorting the headers' hashes (0 for null) keeps the result independent of order. For hashes h1
             // and h2 after sorting, the result is (17*23+h1)*23+h2, wrapping on overflow.
-            var c = this.Select(x => x == null ? 0 : x.GetHashCode()).OrderBy(x => x).Aggregate(17, (current, val) => current*23 + val);
-            return c;
+            return this.Select(x => x == null ? 0 : x.GetHashCode()).OrderBy(x => x).Aggregate(17, (current, val) => current*23 + val);
         }
 
         /// <summary>

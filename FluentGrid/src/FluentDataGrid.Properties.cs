@@ -30,7 +30,7 @@ namespace FluentGrid {
 									   new PropertyMetadata( null , OnSourceChanged));
 
 		public static readonly DependencyProperty IsBusyProperty =
-			DependencyProperty.Register("IsBusy" , typeof( bool ) , typeof( FluentDataGrid ) , new PropertyMetadata( (object)false));
+			DependencyProperty.Register("IsBusy" , typeof( bool ) , typeof( FluentDataGrid ) , new PropertyMetadata( false ));
 
 		private static readonly SolidColorBrush ColorLight = new SolidColorBrush(Color.FromArgb(0, 0, 0, 0));
 		private static readonly SolidColorBrush ColorDark = new SolidColorBrush(Color.FromArgb(70, 120, 120, 100));
@@ -332,9 +332,8 @@ namespace FluentGrid {
 										if ( (int)valuelabel.GetValue(ColumnProperty) == header.Key
 										     && (int)valuelabel.GetValue(RowProperty) == _summaryrowindex - 1 ) {
 											// calulate and set choosen summaryresults
-											DynamicHeaderCollection dynamics2 = dynamics;
-											( (BorderedTextBlock)valuelabel ).Text = dynamics2.DisplayCalulation(calculateSums(_orderedbydynamic ?
-												_orderedby : _getOrderedByPropertyValue(rowtoapply) , dynamics2));
+											( (BorderedTextBlock)valuelabel ).Text = dynamics.DisplayCalulation(calculateSums(_orderedbydynamic ?
+												_orderedby : _getOrderedByPropertyValue(rowtoapply) , dynamics));
 										}
 									}
 								}
@@ -346,7 +345,7 @@ namespace FluentGrid {
 							// SingleOrDefault returns null when no child carries this header, and
 							// the subscription below then throws; more than one match throws here.
 							IDynamicElement onechild = ( (IEnumerable)values ).Cast<IDynamicElement>().SingleOrDefault(x => x.Header == headersample);
-							( (INotifyPropertyChanged)(object)onechild ).PropertyChanged += delegate {
+							( (INotifyPropertyChanged)onechild ).PropertyChanged += delegate {
 								// check if it row where we need to refresh aggregation output
 								// rowtoapply is current var
 								object val = _getOrderedByPropertyValue(rowtoapply);
@@ -355,8 +354,7 @@ namespace FluentGrid {
 									if ( (int)valuelabel.GetValue(ColumnProperty) == header.Key
 									     && (int)valuelabel.GetValue(RowProperty) == _summaryrowindex - 1 ) {
 										// calulate and set choosen summaryresults
-										DynamicHeaderCollection dynamics2 = dynamics;
-										( (BorderedTextBlock)valuelabel ).Text = dynamics2.DisplayCalulation(calculateSums(val , dynamics2));
+										( (BorderedTextBlock)valuelabel ).Text = dynamics.DisplayCalulation(calculateSums(val , dynamics));
 									}
 								}
 							};

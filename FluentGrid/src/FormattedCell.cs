@@ -17,7 +17,7 @@ namespace FluentGrid
         public Brush Background { get; set; }
         public object Value { get; set; }
 
-        private static readonly Color DefaultColor = Color.FromArgb(255, 0, 0, 0);
+        private static readonly Color DefaultColor = Colors.Black;
 
         public FormattedCell(object value)
         {
