@@ -14,7 +14,7 @@ namespace FluentGrid.Sample
     {
         public MainPage()
         {
-            // Only loads the XAML; the LayoutRoot grid starts empty and nothing is added to it
+            // Only loads the XAML, which fills the LayoutRoot grid; nothing is added to it
             // here.
             InitializeComponent();
         }
