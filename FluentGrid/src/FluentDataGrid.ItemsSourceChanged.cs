@@ -75,9 +75,9 @@ namespace FluentGrid
             Action<object> rowaction = (rowtoapply) => //конфигурация дополнительной логики для динамических коллекций в элементе
             {
 
-                foreach (var columnkey in _summaries.Keys)
+                foreach (var level in _summaries.Keys)
                 {
-                    foreach (var headerskeys in _summaries[columnkey].Keys)
+                    foreach (var headerskeys in _summaries[level].Keys)
                     {
                         foreach (var headersample in headerskeys)
                         {

@@ -309,8 +309,8 @@ namespace FluentGrid {
 		/// the same row makes every change recalculate twice.
 		/// </summary>
 		private void RowModelChange(object rowtoapply) {
-			foreach ( int dynamiccolumnindex in _summaries.Keys ) {
-				foreach ( DynamicHeaderCollection dynamics in _summaries[dynamiccolumnindex].Keys ) {
+			foreach ( int level in _summaries.Keys ) {
+				foreach ( DynamicHeaderCollection dynamics in _summaries[level].Keys ) {
 					foreach ( DynamicHeader headersample in dynamics ) {
 						// Single throws unless exactly one global header entry holds this header
 						// instance; its key is the grid column index used below.
